@@ -1,0 +1,11 @@
+namespace DeviceLibrary.Core
+{
+    public interface IDeviceInterfaceDiscovererFactory
+    {
+        /// <summary>
+        /// The params overload passes extra arguments to the discoverer built for T.
+        /// </summary>
+        IDeviceInterfaceDiscoverer Get<T>();
+        IDeviceInterfaceDiscoverer Get<T>(params object[] args);
+    }
+}

@@ -1,0 +1,67 @@
+using System;
+using System.Reflection;
+using System.Windows;
+using EvviLio.Common;
+
+namespace EvviLio.Classes
+{
+    /// <summary>
+    /// Static constructor loads ToastLibrary.dll by reflection only when OsVersion reports above
+    /// Win8, so older systems never touch the assembly.
+    /// </summary>
+    static class ToastController
+    {
+        private static Assembly toastLibrary;
+        private static Type Toast;
+        private static bool Toastable;
+        static ToastController()
+        {
+            Toastable = OsVersion.Instance.AboveWin8;
+            string toastFilePath = @"ToastLibrary.dll";
+            if (Toastable)
+            {
+                // LoadFrom resolves a relative path, so the DLL has to be found relative to the
+                // working directory; a missing file throws from the static constructor.
+                toastLibrary = Assembly.LoadFrom(toastFilePath);
+                Toast = toastLibrary.GetType("ToastLibrary.Toast");
+                // The shortcut attempt runs once, as part of type initialisation, before any toast
+                // is shown.
+                TryCreateShortcut();
+            }
+        }
+        public static void ShowToastNotification()
+        {
+            if (!Toastable)
+                return;
+            object drinkObject;
+            MethodInfo method = LoadMethod("ShowToastNotification", out drinkObject);
+            method.Invoke(drinkObject, null);
+        }
+        private static void TryCreateShortcut()
+        {
+            if (!Toastable)
+                return;
+            object drinkObject;
+            MethodInfo method = LoadMethod("TryCreateShortcut", out drinkObject);
+            method.Invoke(drinkObject, null);
+        }
+
+        /// <summary>
+        /// Each call creates a fresh Toast instance; no instance is kept between calls.
+        /// </summary>
+        private static MethodInfo LoadMethod(string methodName, out object obj)
+        {
+            obj = Activator.CreateInstance(Toast);
+            return Toast.GetMethod(methodName);
+        }
+
+        private static void GetTypes()
+        {
+            Assembly zzz = Assembly.LoadFrom(@"ToastLibrary.dll");
+            foreach (Type m in zzz.GetTypes())
+            {
+                Console.WriteLine(m.FullName);
+            }
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Rallerix.SupportReg.Json
+{
+    public class IsDeviceRegisteredResponseMessage
+    {
+        public string action;
+        public IsDeviceRegisteredResponse response;
+    }
+}

@@ -1,0 +1,8 @@
+namespace Rallerix.SupportReg.Json
+{
+    public class RegisterDeviceResponseMessage
+    {
+        public string action;
+        public RegisterDeviceResponse response;
+    }
+}

@@ -1,0 +1,8 @@
+namespace Rallerix.SupportReg.Json
+{
+    public class UpdateDeviceResponseMessage
+    {
+        public string action;
+        public UpdateDeviceResponse response;
+    }
+}

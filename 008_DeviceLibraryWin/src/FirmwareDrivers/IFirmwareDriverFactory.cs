@@ -1,0 +1,14 @@
+using DeviceLibrary.Core;
+using Logger.Core;
+
+namespace DeviceLibrary.Win.FirmwareDrivers
+{
+    public interface IFirmwareDriverFactory
+    {
+        IFirmwareDriver GetFirmwareDriver<T>();
+        /// <summary>
+        /// This overload passes the parameters on to the driver that is created.
+        /// </summary>
+        IFirmwareDriver GetFirmwareDriver<T>(params object[] parameters);
+    }
+}
