@@ -79,13 +79,13 @@ namespace DeviceLibrary.Common
                 {
                     Log.DebugFormat("Interface [{0}] not on Interfaces - adding", interName);
                     Interfaces[interName].Add(newInterface);
-                    // Each entry is ranked by the priority that entry assigns to the newly added
-                    // channel's type, not its own; channels not derived from DeviceInterface rank
-                    // as 0. The sort is stable, so equal priorities keep insertion order.
+                    // Each entry is ranked by its own registered priority; channels not derived
+                    // from DeviceInterface rank as 0. The sort is stable, so equal priorities keep
+                    // insertion order.
                     Interfaces[interName] = Interfaces[interName].OrderByDescending(o =>
                                                                                     {
                                                                                         var device = o as DeviceInterface;
-                                                                                        return device != null ? device.PriorityForInterface(newInterface) : 0;
+                                                                                        return device != null ? device.PriorityForInterface(o) : 0;
                                                                                     }).ToList();
                 }
             }

@@ -41,15 +41,17 @@ namespace DeviceLibrary.Common
         private readonly Dictionary<string, int> _interfaceToPriorityDictionary = new Dictionary<string, int>();
 
         /// <summary>
-        /// Provides a priority for a given interface name. If the interface isn't registered, a default 
-        /// 'NoPriority' is reported.
+        /// Provides the priority registered for the interfaces of a given interface. If none is registered,
+        /// a default 'NoPriority' is reported.
         /// </summary>
         public int PriorityForInterface(IDeviceInterface deviceInterface)
         {
-            var interfaceName = deviceInterface.GetType().Name;
-            if (!_interfaceToPriorityDictionary.ContainsKey(interfaceName))
-                return NoPriority;
-            return _interfaceToPriorityDictionary[interfaceName];
+            foreach (var inter in deviceInterface.GetType().GetInterfaces())
+            {
+                if (_interfaceToPriorityDictionary.ContainsKey(inter.Name))
+                    return _interfaceToPriorityDictionary[inter.Name];
+            }
+            return NoPriority;
         }
 
         /// <summary>
