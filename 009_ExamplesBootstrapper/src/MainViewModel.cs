@@ -746,8 +746,8 @@ namespace Examples.Bootstrapper
                 case RelatedOperation.Install:
                     DetectedScenario = RelatedOperation.Install;
                     break;
-                case RelatedOperation.RemovePatch:
-                    DetectedScenario = RelatedOperation.RemovePatch;
+                case RelatedOperation.Remove:
+                    DetectedScenario = RelatedOperation.Remove;
                     break;
             }
         }

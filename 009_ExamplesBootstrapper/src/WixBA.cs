@@ -5,6 +5,9 @@ using System.Windows.Threading;
 using Examples.Bootstrapper.Resources;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 
+// The engine's managed host loads the assembly named in BootstrapperCore.config and starts this type.
+[assembly: BootstrapperApplication(typeof(Examples.Bootstrapper.WixBa))]
+
 namespace Examples.Bootstrapper
 {
     public class WixBa : BootstrapperApplication
@@ -26,6 +29,12 @@ namespace Examples.Bootstrapper
             // GUIIsActive is set below.
             vm.Bootstrapper.Engine.Detect();
             MainView mainWindow = new MainView(vm);
+            // A silent run keeps the window hidden; its Visibility follows vm.Silent, which a
+            // failure sets back to Visible.
+            if (vm.Silent == Visibility.Visible)
+            {
+                mainWindow.Show();
+            }
             // Setting this runs any ChoosePlan step that detection deferred.
             vm.GUIIsActive = true;
             mainWindow.Closed += delegate(object sender, EventArgs e)
