@@ -31,11 +31,11 @@ namespace EvviLio.Classes
                     // the same.
                     if (completeBoxType == "password")
                     {
-                        MessageBoxResult result = App.Instance.BWSetup.LoadErrorMessageBox(MainResource.SET_027_01, string.Format(MainResource.SET_028_01, c), MainResource.CTA_012);
+                        Common.Enums.ErrorMessageButtons result = App.Instance.BWSetup.LoadErrorMessageBox(MainResource.SET_027_01, string.Format(MainResource.SET_028_01, c), MainResource.CTA_012);
                     }
                     else
                     {
-                        MessageBoxResult result = App.Instance.BWSetup.LoadErrorMessageBox(MainResource.SET_027_01, string.Format(MainResource.SET_027_02, c), MainResource.CTA_012);
+                        Common.Enums.ErrorMessageButtons result = App.Instance.BWSetup.LoadErrorMessageBox(MainResource.SET_027_01, string.Format(MainResource.SET_027_02, c), MainResource.CTA_012);
                     }
                     return false;
                 }

@@ -4,7 +4,7 @@ namespace EvviLio.Common
 	/// Screen and state identifiers shared by the view factory and the UI service; each view family
 	/// gets its own enum so a screen id cannot be passed to the wrong loader.
 	/// </summary>
-	public static class Enums
+	namespace Enums
 	{
 		/// <summary>
 		/// Coarse state of the whole application, separate from which screen is showing.

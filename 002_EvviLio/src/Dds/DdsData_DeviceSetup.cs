@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using RenviNix.Interfaces;
-using EvviLio.Classes.View;
 using EvviLio.Classes.ViewModel;
 using DdsBase;
 

@@ -22,18 +22,18 @@ namespace EvviLio.Interfaces
         /// stateData is an optional untyped payload passed through to the loaded view; each view
         /// decides how to read it.
         /// </summary>
-        void LoadDeviceConfigViewItem(Enums.DeviceConfigViewItem deviceConfigViewType, object stateData = null);
+        void LoadDeviceConfigViewItem(Common.Enums.DeviceConfigViewItem deviceConfigViewType, object stateData = null);
 		void DeviceConfigCloseAction();
-        void LoadHelpCardViewItem(Enums.ConfigHelpCardViewItem helpCardViewType, object stateData = null);
-        void LoadRegisterDeviceViewItem(Enums.RegisterDeviceViewItem registerDeviceViewType, object stateData = null);
-		void LoadFirmwareUpdateViewItem(Enums.FirmwareUpdateViewItem firmwareUpdateViewType, object stateData = null);
+        void LoadHelpCardViewItem(Common.Enums.ConfigHelpCardViewItem helpCardViewType, object stateData = null);
+        void LoadRegisterDeviceViewItem(Common.Enums.RegisterDeviceViewItem registerDeviceViewType, object stateData = null);
+		void LoadFirmwareUpdateViewItem(Common.Enums.FirmwareUpdateViewItem firmwareUpdateViewType, object stateData = null);
         void GetUsbDeviceIntoSelectorView();
 
 		/// <summary>
 		/// Current screen in each flow, readable and settable by the views.
 		/// </summary>
-		Enums.RegisterDeviceViewItem CurrentRegistrationState { get; set; }
-        Enums.DeviceConfigViewItem CurrentUPnPState { get; set; }
+		Common.Enums.RegisterDeviceViewItem CurrentRegistrationState { get; set; }
+        Common.Enums.DeviceConfigViewItem CurrentUPnPState { get; set; }
         
 		void DeviceConfigHelpCloseAction();
 		void SetFirmwareUpdating(bool state);
@@ -45,7 +45,7 @@ namespace EvviLio.Interfaces
         /// Blocks until a button is chosen and returns which one; an empty middle or left label
         /// means that button is not offered.
         /// </summary>
-        Enums.ErrorMessageButtons LoadErrorMessageBox(string title, string content, string rightButton, string middleButton = "", string leftButton = "");
+        Common.Enums.ErrorMessageButtons LoadErrorMessageBox(string title, string content, string rightButton, string middleButton = "", string leftButton = "");
         void CloseErrorMessageBox();
 
 		/// <summary>

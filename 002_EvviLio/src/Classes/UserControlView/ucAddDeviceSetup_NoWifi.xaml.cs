@@ -56,7 +56,7 @@ namespace EvviLio.Classes.UserControlView
                 _log.Info("WirelessFoundEvent:: Found wireless connection");
                 // With no pending UPnP state, setup closes; otherwise it goes back to that state
                 // with the saved state data.
-                if (m_uiService.CurrentUPnPState == DeviceConfigState.None)
+                if (m_uiService.CurrentUPnPState == DeviceConfigViewItem.None)
                     m_uiService.DeviceConfigCloseAction();
                 else
                     m_uiService.LoadDeviceConfigViewItem(m_uiService.CurrentUPnPState, _stateData);

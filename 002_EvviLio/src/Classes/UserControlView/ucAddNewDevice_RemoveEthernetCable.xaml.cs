@@ -2,11 +2,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 
-using EvviLio.Support;
 using EvviLio.Interfaces;
 using EvviLio.Classes.Controller;
 using EvviLio.Common;
-using EvviLio.Classes.GlobalStore;
 using EvviLio.Classes.ViewModel;
 using EvviLio.Classes.Model;
 using EvviLio.ClassExtentions;

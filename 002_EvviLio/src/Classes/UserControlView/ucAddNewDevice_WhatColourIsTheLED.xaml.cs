@@ -157,16 +157,16 @@ namespace EvviLio.Classes.UserControlView
                 // Each sample starts from the same led.png and is tinted by the factors given. The
                 // tint works on the current Source, so a second run would tint an already tinted
                 // image.
-                imgSolidYellow.Source = ImageExtentions.ToBitmapSource(Helper.TintImage(ImageExtentions.ToSystemDrawing(imgSolidYellow.Source), 1, 1, 0, 0.85f));    
-                imgFlashYellow.Source = ImageExtentions.ToBitmapSource(Helper.TintImage(ImageExtentions.ToSystemDrawing(imgFlashYellow.Source), 1, 1, 0, 0.85f));
-                imgSolidRed.Source = ImageExtentions.ToBitmapSource(Helper.TintImage(ImageExtentions.ToSystemDrawing(imgSolidRed.Source), 1, 0, 0, 0.85f));
-                imgFlashRed.Source = ImageExtentions.ToBitmapSource(Helper.TintImage(ImageExtentions.ToSystemDrawing(imgFlashRed.Source), 1, 0, 0, 0.85f));
-                imgPulseRed.Source = ImageExtentions.ToBitmapSource(Helper.TintImage(ImageExtentions.ToSystemDrawing(imgPulseRed.Source), 1, 0, 0, 0.85f));
-                imgSolidPurple.Source = ImageExtentions.ToBitmapSource(Helper.TintImage(ImageExtentions.ToSystemDrawing(imgSolidPurple.Source), 1, 0, 1, 0.85f));
-                imgFlashPurple.Source = ImageExtentions.ToBitmapSource(Helper.TintImage(ImageExtentions.ToSystemDrawing(imgFlashPurple.Source), 1, 0, 1, 0.85f));
-                imgSolidBlue.Source = ImageExtentions.ToBitmapSource(Helper.TintImage(ImageExtentions.ToSystemDrawing(imgSolidBlue.Source), 0, 0.6f, 1, 0.85f));
-                imgSolidGreen.Source = ImageExtentions.ToBitmapSource(Helper.TintImage(ImageExtentions.ToSystemDrawing(imgSolidGreen.Source), 0, 1.5f, 0, 0.85f));
-                imgSolidOrange.Source = ImageExtentions.ToBitmapSource(Helper.TintImage(ImageExtentions.ToSystemDrawing(imgSolidOrange.Source), 1, 0.74f, 0, 0.85f));
+                imgSolidYellow.Source = ImageExtentions.ToBitmapSource(Helper.TintImage((System.Drawing.Bitmap)ImageExtentions.ToSystemDrawing(imgSolidYellow.Source), 1, 1, 0, 0.85f));    
+                imgFlashYellow.Source = ImageExtentions.ToBitmapSource(Helper.TintImage((System.Drawing.Bitmap)ImageExtentions.ToSystemDrawing(imgFlashYellow.Source), 1, 1, 0, 0.85f));
+                imgSolidRed.Source = ImageExtentions.ToBitmapSource(Helper.TintImage((System.Drawing.Bitmap)ImageExtentions.ToSystemDrawing(imgSolidRed.Source), 1, 0, 0, 0.85f));
+                imgFlashRed.Source = ImageExtentions.ToBitmapSource(Helper.TintImage((System.Drawing.Bitmap)ImageExtentions.ToSystemDrawing(imgFlashRed.Source), 1, 0, 0, 0.85f));
+                imgPulseRed.Source = ImageExtentions.ToBitmapSource(Helper.TintImage((System.Drawing.Bitmap)ImageExtentions.ToSystemDrawing(imgPulseRed.Source), 1, 0, 0, 0.85f));
+                imgSolidPurple.Source = ImageExtentions.ToBitmapSource(Helper.TintImage((System.Drawing.Bitmap)ImageExtentions.ToSystemDrawing(imgSolidPurple.Source), 1, 0, 1, 0.85f));
+                imgFlashPurple.Source = ImageExtentions.ToBitmapSource(Helper.TintImage((System.Drawing.Bitmap)ImageExtentions.ToSystemDrawing(imgFlashPurple.Source), 1, 0, 1, 0.85f));
+                imgSolidBlue.Source = ImageExtentions.ToBitmapSource(Helper.TintImage((System.Drawing.Bitmap)ImageExtentions.ToSystemDrawing(imgSolidBlue.Source), 0, 0.6f, 1, 0.85f));
+                imgSolidGreen.Source = ImageExtentions.ToBitmapSource(Helper.TintImage((System.Drawing.Bitmap)ImageExtentions.ToSystemDrawing(imgSolidGreen.Source), 0, 1.5f, 0, 0.85f));
+                imgSolidOrange.Source = ImageExtentions.ToBitmapSource(Helper.TintImage((System.Drawing.Bitmap)ImageExtentions.ToSystemDrawing(imgSolidOrange.Source), 1, 0.74f, 0, 0.85f));
 
                 // Pulse fades opacity from 1 to 0.2 over 1 s and back, a 2 s cycle.
                 var pulseRedStoryboard = ((Storyboard)this.FindResource("PulseStoryboard"));
@@ -196,15 +196,15 @@ namespace EvviLio.Classes.UserControlView
                 Zd2bTopPanel.Visibility = Visibility.Visible;
                 Zd2bBottomPanel.Visibility = Visibility.Visible;
 
-                Zd2bimgPulsingGreen.Source = ImageExtentions.ToBitmapSource(Helper.TintImage(ImageExtentions.ToSystemDrawing(Zd2bimgPulsingGreen.Source), 0, 1.5f, 0, 0.85f));
-                Zd2bimgPulsingRed.Source = ImageExtentions.ToBitmapSource(Helper.TintImage(ImageExtentions.ToSystemDrawing(Zd2bimgPulsingRed.Source), 1, 0, 0, 0.85f));
-                Zd2bimgDimGreen.Source = ImageExtentions.ToBitmapSource(Helper.TintImage(ImageExtentions.ToSystemDrawing(Zd2bimgDimGreen.Source), 0, 0.75f, 0, 0.85f));
-                Zd2bimgDimOrange.Source = ImageExtentions.ToBitmapSource(Helper.TintImage(ImageExtentions.ToSystemDrawing(Zd2bimgDimOrange.Source), 0.75f, 0.5f, 0, 0.85f));
-                Zd2bimgFlashingOrange.Source = ImageExtentions.ToBitmapSource(Helper.TintImage(ImageExtentions.ToSystemDrawing(Zd2bimgFlashingOrange.Source), 1, 0.74f, 0, 0.85f));
-                Zd2bimgDoubleFlashRed.Source = ImageExtentions.ToBitmapSource(Helper.TintImage(ImageExtentions.ToSystemDrawing(Zd2bimgDoubleFlashRed.Source), 1, 0, 0, 0.85f));
-                Zd2bimgDimRed.Source = ImageExtentions.ToBitmapSource(Helper.TintImage(ImageExtentions.ToSystemDrawing(Zd2bimgDimRed.Source), 0.75f, 0, 0, 0.85f));
-                Zd2bimgSolidWhite.Source = ImageExtentions.ToBitmapSource(Helper.TintImage(ImageExtentions.ToSystemDrawing(Zd2bimgSolidWhite.Source), 1, 1, 1, 0.85f));
-                Zd2bimgSolidYellow.Source = ImageExtentions.ToBitmapSource(Helper.TintImage(ImageExtentions.ToSystemDrawing(Zd2bimgSolidYellow.Source), 1, 1, 0, 0.85f));
+                Zd2bimgPulsingGreen.Source = ImageExtentions.ToBitmapSource(Helper.TintImage((System.Drawing.Bitmap)ImageExtentions.ToSystemDrawing(Zd2bimgPulsingGreen.Source), 0, 1.5f, 0, 0.85f));
+                Zd2bimgPulsingRed.Source = ImageExtentions.ToBitmapSource(Helper.TintImage((System.Drawing.Bitmap)ImageExtentions.ToSystemDrawing(Zd2bimgPulsingRed.Source), 1, 0, 0, 0.85f));
+                Zd2bimgDimGreen.Source = ImageExtentions.ToBitmapSource(Helper.TintImage((System.Drawing.Bitmap)ImageExtentions.ToSystemDrawing(Zd2bimgDimGreen.Source), 0, 0.75f, 0, 0.85f));
+                Zd2bimgDimOrange.Source = ImageExtentions.ToBitmapSource(Helper.TintImage((System.Drawing.Bitmap)ImageExtentions.ToSystemDrawing(Zd2bimgDimOrange.Source), 0.75f, 0.5f, 0, 0.85f));
+                Zd2bimgFlashingOrange.Source = ImageExtentions.ToBitmapSource(Helper.TintImage((System.Drawing.Bitmap)ImageExtentions.ToSystemDrawing(Zd2bimgFlashingOrange.Source), 1, 0.74f, 0, 0.85f));
+                Zd2bimgDoubleFlashRed.Source = ImageExtentions.ToBitmapSource(Helper.TintImage((System.Drawing.Bitmap)ImageExtentions.ToSystemDrawing(Zd2bimgDoubleFlashRed.Source), 1, 0, 0, 0.85f));
+                Zd2bimgDimRed.Source = ImageExtentions.ToBitmapSource(Helper.TintImage((System.Drawing.Bitmap)ImageExtentions.ToSystemDrawing(Zd2bimgDimRed.Source), 0.75f, 0, 0, 0.85f));
+                Zd2bimgSolidWhite.Source = ImageExtentions.ToBitmapSource(Helper.TintImage((System.Drawing.Bitmap)ImageExtentions.ToSystemDrawing(Zd2bimgSolidWhite.Source), 1, 1, 1, 0.85f));
+                Zd2bimgSolidYellow.Source = ImageExtentions.ToBitmapSource(Helper.TintImage((System.Drawing.Bitmap)ImageExtentions.ToSystemDrawing(Zd2bimgSolidYellow.Source), 1, 1, 0, 0.85f));
 
                 #region Start Storyboards
 

@@ -30,7 +30,7 @@ namespace EvviLio.Classes.UserControlView
         private void btnNext_Click(object sender, RoutedEventArgs e)
         {
             // The state data received in InitializeView goes to the next screen unchanged.
-            m_uiService.LoadFirmwareUpdateViewItem(Enums.FirmwareUpdateViewItem.Firmware_TurnOffZeppelinAir, passedStateData);
+            m_uiService.LoadFirmwareUpdateViewItem(Common.Enums.FirmwareUpdateViewItem.Firmware_TurnOffZeppelinAir, passedStateData);
             // Blocks further clicks so the next screen cannot be requested twice.
             grdButtons.IsHitTestVisible = false;
         }

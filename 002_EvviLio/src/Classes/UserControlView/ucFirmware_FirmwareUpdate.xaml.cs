@@ -144,7 +144,7 @@ namespace EvviLio.Classes.UserControlView
                 }
                 else
                 {
-                    m_uiService.LoadFirmwareUpdateViewItem(Enums.FirmwareUpdateViewItem.Firmware_CouldNotFindYourDevice, _firmwareUpdateInterface);
+                    m_uiService.LoadFirmwareUpdateViewItem(Common.Enums.FirmwareUpdateViewItem.Firmware_CouldNotFindYourDevice, _firmwareUpdateInterface);
                 }
             }
         }
@@ -205,7 +205,7 @@ namespace EvviLio.Classes.UserControlView
             // Resuming an update already in progress puts the bar at two thirds (266.67 of 400
             // with 4 steps) and marks downloading and sending done. This overwrites the one-third
             // start that TotalSteps just set.
-            ViewModel.Progress = (ViewModel.Maximum / 3f) * 2;
+            ViewModel.Progress = (float)((ViewModel.Maximum / 3f) * 2);
 
             WirelessStateController.Scan();
 
@@ -220,7 +220,7 @@ namespace EvviLio.Classes.UserControlView
                 currentPackage.DumpFirmwareFolder();
 
                 m_pDevice.SpeakerDevice.FirmwareUpdateIsInProgress = false;
-                m_uiService.LoadFirmwareUpdateViewItem(Enums.FirmwareUpdateViewItem.Firmware_UpdateComplete, ViewModel.UpdateType);
+                m_uiService.LoadFirmwareUpdateViewItem(Common.Enums.FirmwareUpdateViewItem.Firmware_UpdateComplete, ViewModel.UpdateType);
             }
         }
 
@@ -262,7 +262,7 @@ namespace EvviLio.Classes.UserControlView
             else
             {
                 currentPackage.DumpFirmwareFolder();
-                m_uiService.LoadFirmwareUpdateViewItem(Enums.FirmwareUpdateViewItem.Firmware_CouldNotFindYourDevice, _firmwareUpdateInterface);
+                m_uiService.LoadFirmwareUpdateViewItem(Common.Enums.FirmwareUpdateViewItem.Firmware_CouldNotFindYourDevice, _firmwareUpdateInterface);
             }
         }
 
@@ -302,7 +302,7 @@ namespace EvviLio.Classes.UserControlView
             m_uiService.SetUpgradeDataDetails("", "", "", 0, true);
             currentPackage.DumpFirmwareFolder();
             m_pDevice.SpeakerDevice.FirmwareUpdateIsInProgress = false;
-            m_uiService.LoadFirmwareUpdateViewItem(Enums.FirmwareUpdateViewItem.Firmware_UpdateComplete, ViewModel.UpdateType);
+            m_uiService.LoadFirmwareUpdateViewItem(Common.Enums.FirmwareUpdateViewItem.Firmware_UpdateComplete, ViewModel.UpdateType);
         }
 
         /// <summary>
@@ -321,26 +321,26 @@ namespace EvviLio.Classes.UserControlView
             {
                 case ErrorStates.DOWNLOAD_ERROR:
                     _log.Error("FirmwareError:: Download produced an error");
-                    m_uiService.LoadFirmwareUpdateViewItem(Enums.FirmwareUpdateViewItem.Firmware_DownloadInterrupted, _firmwareUpdateInterface);
+                    m_uiService.LoadFirmwareUpdateViewItem(Common.Enums.FirmwareUpdateViewItem.Firmware_DownloadInterrupted, _firmwareUpdateInterface);
                     break;
                 case ErrorStates.FILE_CORRUPT:
                     _log.Error("FirmwareError:: File is corrupt");
                     currentPackage.DumpFirmwareFolder();
-                    m_uiService.LoadFirmwareUpdateViewItem(Enums.FirmwareUpdateViewItem.Firmware_FileCorrupt, _firmwareUpdateInterface);
+                    m_uiService.LoadFirmwareUpdateViewItem(Common.Enums.FirmwareUpdateViewItem.Firmware_FileCorrupt, _firmwareUpdateInterface);
                     break;
                 case ErrorStates.DEVICE_LOST:
                     _log.Error("FirmwareError:: Device has been lost");
                     currentPackage.DumpFirmwareFolder();
-                    m_uiService.LoadFirmwareUpdateViewItem(Enums.FirmwareUpdateViewItem.Firmware_LostYourDevice, _firmwareUpdateInterface);
+                    m_uiService.LoadFirmwareUpdateViewItem(Common.Enums.FirmwareUpdateViewItem.Firmware_LostYourDevice, _firmwareUpdateInterface);
                     break;
                 case ErrorStates.UNRESPONSIVE_DEVICE:
                     _log.Error("FirmwareError:: Device responding to ping");
                     currentPackage.DumpFirmwareFolder();
-                    m_uiService.LoadFirmwareUpdateViewItem(Enums.FirmwareUpdateViewItem.Firmware_Unresponsive, _firmwareUpdateInterface);
+                    m_uiService.LoadFirmwareUpdateViewItem(Common.Enums.FirmwareUpdateViewItem.Firmware_Unresponsive, _firmwareUpdateInterface);
                     break;
                 default:
                     _log.Error("FirmwareError:: Unknown hit");
-                    m_uiService.LoadFirmwareUpdateViewItem(Enums.FirmwareUpdateViewItem.Firmware_LostYourDevice, _firmwareUpdateInterface);
+                    m_uiService.LoadFirmwareUpdateViewItem(Common.Enums.FirmwareUpdateViewItem.Firmware_LostYourDevice, _firmwareUpdateInterface);
                     break;
             }
         }
@@ -378,7 +378,7 @@ namespace EvviLio.Classes.UserControlView
                 ViewModel.SendingDone = true;
                 ViewModel.UpdatingState = true;
 
-                ViewModel.Progress = ViewModel.Maximum;
+                ViewModel.Progress = (float)ViewModel.Maximum;
             }
             else if (pStage == _numberOfSteps)
             {
@@ -438,7 +438,7 @@ namespace EvviLio.Classes.UserControlView
                 ViewModel.SendingDone = true;
                 ViewModel.UpdatingState = true;
 
-                ViewModel.Progress = ViewModel.Maximum;
+                ViewModel.Progress = (float)ViewModel.Maximum;
             }
         }
 
@@ -460,7 +460,7 @@ namespace EvviLio.Classes.UserControlView
 
             // Worked example with 4 steps: Maximum is 400, so download, base and progress start at
             // 133.33, the first third of the bar.
-            ViewModel.Progress = _downloadValue = _baseValue = (ViewModel.Maximum / 3f);
+            ViewModel.Progress = _downloadValue = _baseValue = (float)(ViewModel.Maximum / 3f);
 
             // The remaining two thirds are split evenly between steps. With 4 steps each step gets
             // 266.67 / 4 = 66.67, and _incAmount is 0.667 per percent, so 100% fills exactly one

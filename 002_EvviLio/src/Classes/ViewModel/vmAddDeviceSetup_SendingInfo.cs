@@ -1,6 +1,5 @@
 using System;
 
-using EvviLio.Integration;
 
 namespace EvviLio.Classes.ViewModel
 {

@@ -35,7 +35,7 @@ namespace EvviLio.Classes.ViewModel
             // The untinted light image is kept so each colour change tints the original rather
             // than an already-tinted copy.
             _speakerImageLedOrigin = new BitmapImage(new Uri(SpeakerPackage.GetSpeakerImage("speaker-type-led-")));
-            BitmapSource bitmapSourceTemp = ImageExtentions.ToBitmapSource(Helper.TintImage((Bitmap)_speakerImageLedOrigin.ToSystemDrawing(), Red: 1.0f, Green: 0.0f, Blue: 0.0f, alpha: 0.85f));
+            BitmapSource bitmapSourceTemp = ImageExtentions.ToBitmapSource(Helper.TintImage((Bitmap)_speakerImageLedOrigin.ToSystemDrawing(), red: 1.0f, green: 0.0f, blue: 0.0f, alpha: 0.85f));
             
             SpeakerImageLED = bitmapSourceTemp;
 
@@ -145,24 +145,24 @@ namespace EvviLio.Classes.ViewModel
                 if (Pulse)
                 {
                     SpeakerImageLED =
-                        ImageExtentions.ToBitmapSource(Helper.TintImage((Bitmap)_speakerImageLedOrigin.ToSystemDrawing(), Red: 0.0f, Green: 1.0f, Blue: 0.0f, alpha: 1.0f));
+                        ImageExtentions.ToBitmapSource(Helper.TintImage((Bitmap)_speakerImageLedOrigin.ToSystemDrawing(), red: 0.0f, green: 1.0f, blue: 0.0f, alpha: 1.0f));
                 }
                 else
                 {
                     SpeakerImageLED =
-                        ImageExtentions.ToBitmapSource(Helper.TintImage((Bitmap)_speakerImageLedOrigin.ToSystemDrawing(), Red: 1.0f, Green: 0.0f, Blue: 0.0f, alpha: 0.85f));
+                        ImageExtentions.ToBitmapSource(Helper.TintImage((Bitmap)_speakerImageLedOrigin.ToSystemDrawing(), red: 1.0f, green: 0.0f, blue: 0.0f, alpha: 0.85f));
                 }
             }
             else
             {
                 if (Pulse)
                 {
-                    SpeakerImageLED = ImageExtentions.ToBitmapSource(Helper.TintImage((Bitmap)_speakerImageLedOrigin.ToSystemDrawing(), Red: 1.0f, Green: 0.74f, Blue: 0.0f, alpha: 0.85f));
+                    SpeakerImageLED = ImageExtentions.ToBitmapSource(Helper.TintImage((Bitmap)_speakerImageLedOrigin.ToSystemDrawing(), red: 1.0f, green: 0.74f, blue: 0.0f, alpha: 0.85f));
                 }
                 else
                 {
                     SpeakerImageLED =
-                        ImageExtentions.ToBitmapSource(Helper.TintImage((Bitmap)_speakerImageLedOrigin.ToSystemDrawing(), Red: 1.0f, Green: 0.0f, Blue: 0.0f, alpha: 0.85f));
+                        ImageExtentions.ToBitmapSource(Helper.TintImage((Bitmap)_speakerImageLedOrigin.ToSystemDrawing(), red: 1.0f, green: 0.0f, blue: 0.0f, alpha: 0.85f));
                 }
             }
             

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using RenviNix.Helpers;
 using EvviLio.ClassExtentions;
 using EvviLio.Interfaces;
 using EvviLio.Interfaces.View;
