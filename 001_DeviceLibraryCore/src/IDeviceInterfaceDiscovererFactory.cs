@@ -5,7 +5,7 @@ namespace DeviceLibrary.Core
         /// <summary>
         /// The params overload passes extra arguments to the discoverer built for T.
         /// </summary>
-        IDeviceInterfaceDiscoverer Get<T>();
-        IDeviceInterfaceDiscoverer Get<T>(params object[] args);
+        IDeviceInterfaceDiscoverer Get<T>() where T : IDeviceInterfaceDiscoverer;
+        IDeviceInterfaceDiscoverer Get<T>(params object[] args) where T : IDeviceInterfaceDiscoverer;
     }
 }

@@ -477,12 +477,12 @@ namespace SpeakerInformationManager
             _log.Info("DownloadFirmwareXMLCheckVersion:: Initiating");
             //Download xml to temp check version
             var path = pPath.ToString();
-            // There is nothing to compare against on a first run, so the download is parsed as it
-            // stands. Whether it succeeded is not checked here.
+            // There is nothing to compare against on a first run, so a successful download is
+            // parsed as it stands.
             if (!File.Exists(_firmwareXmlCache))
             {
-                DownloadFirmwareXml(path);
-                ParseFirmwareXml(path);
+                if (DownloadFirmwareXml(path))
+                    ParseFirmwareXml(path);
                 return;
             }
             var noNew = true;
@@ -565,28 +565,22 @@ namespace SpeakerInformationManager
             var currNumbers = currentVersion.Split('.');
             var cachNumbers = cachedVersion.Split('.');
 
-            // The loop follows the component count of the cached version. A downloaded version
-            // with fewer components throws IndexOutOfRangeException. A component that isn't a
-            // number throws FormatException from Convert.ToInt32. Neither is caught here, so the
-            // exception reaches the thread pool caller.
-            for (var i = 0; i < currNumbers.Length; i++)
+            // Components are compared by number, a missing one counting as 0, so only a higher
+            // downloaded version returns true. A component that isn't a number throws
+            // FormatException from Convert.ToInt32. It isn't caught here, so the exception reaches
+            // the thread pool caller.
+            retVal = false;
+            for (var i = 0; i < Math.Max(currNumbers.Length, cachNumbers.Length); i++)
             {
-                if (i == currNumbers.Length - 1)
-                {
-                    // The last component is compared as text for inequality, not by size. With
-                    // cached "1.2.3" and downloaded "1.2.4", or with "1.2.4" against "1.2.3", this
-                    // returns true and the downloaded file replaces the cache. Equal texts return
-                    // false.
-                    retVal = !currNumbers[i].Equals(cachNumbers[i]);
-                    break;
-                }
+                var currNumber = i < currNumbers.Length ? Convert.ToInt32(currNumbers[i]) : 0;
+                var cachNumber = i < cachNumbers.Length ? Convert.ToInt32(cachNumbers[i]) : 0;
 
-                if (Convert.ToInt32(currNumbers[i]) < Convert.ToInt32(cachNumbers[i]))
+                if (currNumber < cachNumber)
                 {
                     retVal = true;
                     break;
                 }
-                if (Convert.ToInt32(currNumbers[i]) != Convert.ToInt32(cachNumbers[i]))
+                if (currNumber != cachNumber)
                 {
                     retVal = false;
                     break;
@@ -683,7 +677,7 @@ namespace SpeakerInformationManager
             }
             try
             {
-                var speakerNodes = doc.ChildNodes.Item(0).ChildNodes;
+                var speakerNodes = doc.DocumentElement.ChildNodes;
                 // The first child of the root must be "version". Otherwise the file is rejected as
                 // malformed (501).
                 if (speakerNodes[0].Name != "version")

@@ -558,7 +558,7 @@ namespace SpeakerInformationManager
             {
                 _log.InfoFormat("SpeakerInfoPackage::GetSpeakerImage:: Image --{0}-- does not exist", imageName);
 
-                var temporaryFile = string.Format(CultureInfo.InvariantCulture, @"{0}\img.zip", this._downloadFolder);
+                var temporaryFile = string.Format(CultureInfo.InvariantCulture, @"{0}\img{1}_{2}.zip", this._downloadFolder, this.Metadata[ProductCode], this.Metadata[ImageVersion]);
                 var parentFolder = Directory.GetParent(Directory.GetParent(this._imagesFolder).FullName);
                 var zipSession = string.Format(CultureInfo.InvariantCulture, @"{0}\{1}.zip", parentFolder.FullName, this.Metadata[ProductCode]);
                 // An images zip staged in the downloads folder is preferred over a per-product zip
@@ -1342,9 +1342,7 @@ namespace SpeakerInformationManager
                         }
 
                         var alreadyExtracted = false;
-                        // The already-extracted check always looks in the images folder, even when
-                        // a firmware archive is being unpacked into the fw folder.
-                        var fi = new FileInfo(string.Format(CultureInfo.InvariantCulture, "{0}/{1}", this._imagesFolder, zE.FileName));
+                        var fi = new FileInfo(string.Format(CultureInfo.InvariantCulture, "{0}/{1}", targetFolder, zE.FileName));
                         if (fi.Exists && fi.Length == zE.UncompressedSize)
                         {
                             alreadyExtracted = true;

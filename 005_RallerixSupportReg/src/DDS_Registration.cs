@@ -275,9 +275,11 @@ namespace Rallerix.SupportReg
 
         public bool IsDeviceRegisteredSync(string macAddress)
         {
+            bool contains;
             if (!PerformDictionaryCheck(macAddress))
             {
-                return false;
+                _previousRegistrationResults.TryGetValue(macAddress, out contains);
+                return contains;
             }
 
             IsDeviceRegisteredRequest request = new IsDeviceRegisteredRequest
@@ -286,7 +288,7 @@ namespace Rallerix.SupportReg
             };
 
             IsDeviceRegisteredEventArgs response = RegistrationCall.IsDeviceRegistered(request);
-            bool contains = false;
+            contains = false;
             if (response != null &&
                 response.Registered != null &&
                 response.Registered.Length > 0)
@@ -295,6 +297,7 @@ namespace Rallerix.SupportReg
                 contains = !string.IsNullOrEmpty(found);
             }
 
+            _previousRegistrationResults[macAddress] = contains;
             return contains;
         }
 
@@ -423,5 +426,6 @@ namespace Rallerix.SupportReg
         }
 
         private readonly Dictionary<string, DateTime> _previousRegistrationChecks = new Dictionary<string, DateTime>();
+        private readonly Dictionary<string, bool> _previousRegistrationResults = new Dictionary<string, bool>();
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Reflection;
 using System.Runtime.Serialization;
 using Logger.Core;
+using Rallerix.SupportReg.Interaction;
 
 namespace Rallerix.SupportReg
 {
@@ -87,6 +88,7 @@ namespace Rallerix.SupportReg
             RegistrationCall.UpdateDeviceCompleted -= Reg_UpdateDeviceCompleted;
             if (e.UpdateDeviceResponse.Code == ResponseCode.Success)
             {
+                MacAddress = ((UpdateDeviceRequest)e.UserState).MacAddress;
                 OnFinishedUpdateDevice(e.UpdateDeviceResponse.Code);
             }
             else

@@ -6,6 +6,7 @@ namespace Logger.Core
 {
     public interface ILog
     {
+        bool IsDebugEnabled { get; }
         void Debug(object message);
         void Debug(object message, Exception exception);
         void DebugFormat(string format, params object[] args);
@@ -44,6 +45,7 @@ namespace Logger.Core
                 _log = log;
             }
 
+            public bool IsDebugEnabled { get { return _log.IsDebugEnabled; } }
             public void Debug(object message) { _log.Debug(message); }
             public void Debug(object message, Exception exception) { _log.Debug(message, exception); }
             public void DebugFormat(string format, params object[] args) { _log.DebugFormat(format, args); }

@@ -18,6 +18,32 @@ namespace Servers
             HttpServer server;
             switch (args[0])
             {
+                case "dds":
+                    // argument: the folder to serve (firmware.xml, image zips, firmware files)
+                    server = new DdsStandIn(args.Length > 2 ? args[2] : ".");
+                    break;
+                case "registration":
+                {
+                    // arguments: the factory's serial numbers as SHORTMAC=SERIAL (e.g. AABBCC=SN123)
+                    var serials = new System.Collections.Generic.Dictionary<string, string>();
+                    for (int i = 2; i < args.Length; i++)
+                        serials[args[i].Split('=')[0]] = args[i].Split('=')[1];
+                    server = new RegistrationServer(serials);
+                    break;
+                }
+                case "fsapi":
+                {
+                    // arguments: name uuid mac ip ssid, then the networks its scan finds as
+                    // SSID=PASSWORD (SSID alone: an open network)
+                    var speaker = new FsapiSpeakerServer(args.Length > 2 ? args[2] : "Speaker",
+                        args.Length > 3 ? args[3] : Guid.NewGuid().ToString(),
+                        args.Length > 4 ? args[4] : "00:22:61:00:00:01", args.Length > 5 ? args[5] : "192.168.1.20",
+                        args.Length > 6 ? args[6] : "");
+                    for (int i = 7; i < args.Length; i++)
+                        speaker.AddNetwork(args[i].Split('=')[0], args[i].Contains("=") ? args[i].Substring(args[i].IndexOf('=') + 1) : null);
+                    server = speaker;
+                    break;
+                }
                 default:
                     Console.Error.WriteLine("unknown server: " + args[0]);
                     return 2;

@@ -13,6 +13,11 @@ namespace DeviceLibrary.Core.CustomEventArgs
             CouldNotFindFile,
             FirmwareError,
             DeviceLost,
+            /// <summary>
+            /// The device is not ready to update: it offers no update, its check failed, or it
+            /// never showed progress.
+            /// </summary>
+            NotReady,
         }
 
         public ErrorCodes ErrorCode { get; private set; }

@@ -9,7 +9,6 @@ using DeviceLibrary.Core;
 using DeviceLibrary.Core.CustomEventArgs;
 using DeviceLibrary.Core.DeviceInterfaces;
 using DeviceLibrary.Win.DeviceInterfaces;
-using DeviceLibrary.Win.Exceptions;
 using DeviceLibrary.Win.Hid;
 using Logger.Core;
 

@@ -7,7 +7,6 @@ using DeviceLibrary.Common;
 using DeviceLibrary.Core;
 using DeviceLibrary.Core.CustomEventArgs;
 using DeviceLibrary.Core.DeviceInterfaces;
-using DeviceLibrary.Core.Enums;
 using DeviceLibrary.Core.Models;
 using DeviceLibrary.Win.DeviceInterfaces;
 using DeviceLibrary.Win.Hid;
@@ -150,9 +149,9 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
         void IDeviceInterfaceDiscoverer.ForceRescan()
         {
             Logger.Info("Forcing a rescan");
-            // Only restarts the find while not scanning, reusing the code from the last
-            // CreateAsyncFind; before any start that code is still 0.
-            if (!_scanning)
+            // Only restarts the find while scanning, reusing the code from the last
+            // CreateAsyncFind.
+            if (_scanning)
             {
                 _deviceFinder.StartAsyncFind(_upnpDevicesCode);
             } 
@@ -225,8 +224,8 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
             Logger.InfoFormat("Compatible UPnP device lost - [{0}]", uuid);
 
             IDeviceIdentifier knownDevice;
-            // Matching is on the interfaces' DeviceIdentifier value, not on the key, so the uuid
-            // must equal that value exactly.
+            // Matching is on the interfaces' DeviceIdentifier value, not on the key, so the UDN
+            // must be "uuid:" followed by exactly that value.
             if (IsKnownDevice(uuid, out knownDevice))
             {
                 var destroyList = _uPnPDeviceInterfaces[knownDevice];
@@ -294,7 +293,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                                                              {
                                                                  Logger.InfoFormat("Could not find [{0}], calling remove", uuid);
 
-                                                                 (this as IUPnPDeviceFinderCallback).DeviceRemoved(_upnpDevicesCode, uuid);
+                                                                 (this as IUPnPDeviceFinderCallback).DeviceRemoved(_upnpDevicesCode, string.Format("uuid:{0}", uuid));
                                                              }
                                                          });
                     tasks.Add(task);
@@ -360,7 +359,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                 {
                     // Only entries that are DeviceInterface instances are compared; any other
                     // IDeviceInterface in a list is skipped.
-                    if (interfaceList.Value.OfType<DeviceInterface>().Any(castListItem => castListItem.DeviceIdentifier == uuid))
+                    if (interfaceList.Value.OfType<DeviceInterface>().Any(castListItem => string.Format("uuid:{0}", castListItem.DeviceIdentifier) == uuid))
                     {
                         result = true;
                         knownDevice = interfaceList.Key;

@@ -1,5 +1,4 @@
 using DeviceLibrary.Common;
-using DeviceLibrary.Core.Enums;
 using Logger.Core;
 
 namespace DeviceLibrary.Win.DeviceInterfaces

@@ -52,10 +52,11 @@ namespace DeviceLibrary.Win.DeviceInterfaces
             get
             {
                 // Cached after the first non-empty result; prefers the UUID and falls back to the
-                // MAC address only when the UUID is null.
+                // MAC address when the device gives no UUID (an empty one).
                 if (string.IsNullOrEmpty(_deviceIdentifier))
                 {
-                    _deviceIdentifier = _upnpInteraction.GetUuid() ?? _upnpInteraction.GetMacAddress();
+                    var uuid = _upnpInteraction.GetUuid();
+                    _deviceIdentifier = string.IsNullOrEmpty(uuid) ? _upnpInteraction.GetMacAddress() : uuid;
                 }
 
                 return _deviceIdentifier;

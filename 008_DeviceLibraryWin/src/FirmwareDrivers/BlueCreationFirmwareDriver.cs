@@ -46,7 +46,7 @@ namespace DeviceLibrary.Win.FirmwareDrivers
             if (string.IsNullOrEmpty(path) || !Directory.Exists(path))
             {
                 Logger.ErrorFormat("Directory {0} does not exist", path);
-                RaiseFirmwareUpdateFailed(FirmwareUpdateFailureEventArgs.ErrorCodes.GeneralError);
+                RaiseFirmwareUpdateFailed(FirmwareUpdateFailureEventArgs.ErrorCodes.CouldNotFindFile);
                 return;
             }
 
@@ -55,7 +55,7 @@ namespace DeviceLibrary.Win.FirmwareDrivers
             if (!File.Exists(firmwareFile))
             {
                 Logger.ErrorFormat("File {0} does not exist", firmwareFile);
-                RaiseFirmwareUpdateFailed(FirmwareUpdateFailureEventArgs.ErrorCodes.GeneralError);
+                RaiseFirmwareUpdateFailed(FirmwareUpdateFailureEventArgs.ErrorCodes.CouldNotFindFile);
                 return;
             }
 
@@ -73,7 +73,7 @@ namespace DeviceLibrary.Win.FirmwareDrivers
                     {
                         // A non-zero exit is reported as Disconnected only when the output showed
                         // the lost-device line.
-                        RaiseFirmwareUpdateFailed(_lostDevice ? FirmwareUpdateFailureEventArgs.ErrorCodes.Disconnected : FirmwareUpdateFailureEventArgs.ErrorCodes.UpdateFailed);
+                        RaiseFirmwareUpdateFailed(_lostDevice ? FirmwareUpdateFailureEventArgs.ErrorCodes.DeviceLost : FirmwareUpdateFailureEventArgs.ErrorCodes.FirmwareError);
                     }
                 });
         }

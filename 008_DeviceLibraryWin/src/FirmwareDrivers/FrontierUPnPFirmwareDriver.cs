@@ -90,10 +90,11 @@ namespace DeviceLibrary.Win.FirmwareDrivers
 
             while (!_deviceFound && !firmwareError)
             {
-                // Once the second half has reached 100 this spins without sleeping until the
+                // Once the second half has reached 100 this waits, checking every 500 ms, until the
                 // device is rediscovered.
                 if (percentComplete == 100)
                 {
+                    Thread.Sleep(500);
                     continue;
                 }
 
@@ -129,9 +130,11 @@ namespace DeviceLibrary.Win.FirmwareDrivers
                             Thread.Sleep(500);
                         }
 
-                        // Reaching 100 in the second phase means the whole update is done.
+                        // Reaching 100 in the second phase means the whole update is done, so only
+                        // the rediscovery is waited for from here on.
                         if (percentComplete == 50 && progress == 100)
                         {
+                            percentComplete = 100;
                             //Break out to clean up event handle so we dont get double called
                             break;
                         }
@@ -210,7 +213,7 @@ namespace DeviceLibrary.Win.FirmwareDrivers
 
             //No SSP when update succeeded
             RaiseFirmwareUpdateFailed(_progressDetected
-                ? FirmwareUpdateFailureEventArgs.ErrorCodes.FailedExtracting
+                ? FirmwareUpdateFailureEventArgs.ErrorCodes.DeviceLost
                 : FirmwareUpdateFailureEventArgs.ErrorCodes.NotReady);
         }
 

@@ -43,7 +43,7 @@ namespace DeviceLibrary.Win.FirmwareDrivers
             if (string.IsNullOrEmpty(path) || !Directory.Exists(path))
             {
                 Logger.ErrorFormat("Directory {0} does not exist", path);
-                RaiseFirmwareUpdateFailed(FirmwareUpdateFailureEventArgs.ErrorCodes.GeneralError);
+                RaiseFirmwareUpdateFailed(FirmwareUpdateFailureEventArgs.ErrorCodes.CouldNotFindFile);
                 return;
             }
 
@@ -52,7 +52,7 @@ namespace DeviceLibrary.Win.FirmwareDrivers
             if (!File.Exists(firmwareFile))
             {
                 Logger.ErrorFormat("File {0} does not exist", firmwareFile);
-                RaiseFirmwareUpdateFailed(FirmwareUpdateFailureEventArgs.ErrorCodes.GeneralError);
+                RaiseFirmwareUpdateFailed(FirmwareUpdateFailureEventArgs.ErrorCodes.CouldNotFindFile);
                 return;
             }
 
@@ -69,7 +69,7 @@ namespace DeviceLibrary.Win.FirmwareDrivers
                     {
                         // Non-zero exit maps to Disconnected only after the lost-device output
                         // line was seen.
-                        RaiseFirmwareUpdateFailed(_lostDevice ? FirmwareUpdateFailureEventArgs.ErrorCodes.Disconnected : FirmwareUpdateFailureEventArgs.ErrorCodes.UpdateFailed);
+                        RaiseFirmwareUpdateFailed(_lostDevice ? FirmwareUpdateFailureEventArgs.ErrorCodes.DeviceLost : FirmwareUpdateFailureEventArgs.ErrorCodes.FirmwareError);
                     }
                 });
         }

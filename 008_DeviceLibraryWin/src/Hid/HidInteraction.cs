@@ -128,8 +128,7 @@ namespace DeviceLibrary.Win.Hid
             data[0] = reportId;
             data[1] = report;
             
-            // The length passed is 3 while the buffer is 2 bytes long.
-            if (NativeMethods.HidD_SetFeature(handle, data, 3))
+            if (NativeMethods.HidD_SetFeature(handle, data, (uint)data.Length))
             {
                 Logger.InfoFormat("Feature report success Report Id: {0} :: Report Data: {1}", reportId, report);
             }

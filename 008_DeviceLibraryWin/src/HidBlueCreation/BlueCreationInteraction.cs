@@ -67,7 +67,7 @@ namespace DeviceLibrary.Win.HidBlueCreation
             data[0] = reportId;
             data[1] = report;
             
-            if (NativeMethods.HidD_SetFeature(handle, data, 3))
+            if (NativeMethods.HidD_SetFeature(handle, data, (uint)data.Length))
             {
                 Logger.InfoFormat("Feature report success Report Id: {0} :: Report Data: {1}", reportId, report);
             }

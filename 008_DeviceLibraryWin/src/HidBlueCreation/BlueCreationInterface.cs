@@ -1,5 +1,4 @@
 using DeviceLibrary.Common;
-using DeviceLibrary.Core.Enums;
 using DeviceLibrary.Win.Hid;
 using Logger.Core;
 

@@ -12,7 +12,7 @@ using System.Xml;
 using System.Xml.Linq;
 using DeviceLibrary.Core.DeviceInterfaces;
 using DeviceLibrary.Core.Models;
-using DeviceLibrary.Win.Interop.UPNPlib;
+using Interop.UPNPlib;
 using DeviceLibrary.Win.Tools;
 using Logger.Core;
 
@@ -143,11 +143,11 @@ namespace DeviceLibrary.Win.UPnP
 		{
 			switch (((IUPnPInteraction)this).GetConnectionType())
 			{
-				case NetworkConnectionType.Cradle:
+				case NetworkConnectionType.Ap:
 					return ProcessGetNode(SoftApMacAddress);
-				case NetworkConnectionType.Wired:
+				case NetworkConnectionType.Ethernet:
 					return ProcessGetNode(WiredMacAddress);
-				case NetworkConnectionType.Wifi:
+				case NetworkConnectionType.Wlan:
 					return ProcessGetNode(WlanMacAddress);
 				default:
 					Logger.WarnFormat("Could not find an enabled interface for the mac address");
@@ -232,7 +232,7 @@ namespace DeviceLibrary.Win.UPnP
 			var authType = ProcessGetNode(WlanSetAuthorization);
 			if (string.IsNullOrEmpty(authType))
 			{
-				return WlanAuthorizationType.None;
+				return WlanAuthorizationType.Open;
 			}
 
 			return (WlanAuthorizationType)int.Parse(authType);
@@ -255,7 +255,7 @@ namespace DeviceLibrary.Win.UPnP
 			if (ParseAsBool(softEnabled))
 			{
 				//This unit is currently cradled
-				var type = NetworkConnectionType.Cradle;
+				var type = NetworkConnectionType.Ap;
 				var activeEnabled = ProcessGetNode(SoftApInterfaceActive);
 				int activeValue;
 				if (int.TryParse(activeEnabled, out activeValue))
@@ -263,13 +263,13 @@ namespace DeviceLibrary.Win.UPnP
 					switch (activeValue)
 					{
 						case 0:
-							type = NetworkConnectionType.Cradle;
+							type = NetworkConnectionType.Ap;
 							break;
 						case 1:
-							type = NetworkConnectionType.Wired;
+							type = NetworkConnectionType.Ethernet;
 							break;
 						case 2:
-							type = NetworkConnectionType.Wifi;
+							type = NetworkConnectionType.Wlan;
 							break;
 						default:
 							Logger.WarnFormat("Got an unknown response from SoftApInterfaceEnable - [{0}]", softEnabled);
@@ -283,16 +283,16 @@ namespace DeviceLibrary.Win.UPnP
 			var wlanEnabled = ProcessGetNode(WlanInterfaceEnable);
 			if (ParseAsBool(wlanEnabled))
 			{
-				return NetworkConnectionType.Wifi;
+				return NetworkConnectionType.Wlan;
 			}
 
 			var wiredEnabled = ProcessGetNode(WiredInterfaceEnable);
 			if (ParseAsBool(wiredEnabled))
 			{
-				return NetworkConnectionType.Wired;
+				return NetworkConnectionType.Ethernet;
 			}
 
-			return NetworkConnectionType.None;
+			return NetworkConnectionType.Unknown;
 		}
 
 		IList<NetworkModel> IUPnPInteraction.GetWirelessNetworks()
