@@ -314,8 +314,6 @@ namespace RenviNix
                     {
                         _log.Error("Speaker:McuFirmwareVersion - exception: " + ex.Message);
                     }
-
-                    returnData = string.Empty;
                 }
                 else
                 {
@@ -826,6 +824,7 @@ namespace RenviNix
         private void DefaultSetDetails(Dictionary<String, Object> pDetails, SetDetailsAction pAction, ISettingsProgressCallback settingsProgressCallback = null)
         {
             setDetailsAction = pAction;
+            SettingsProgressCallback = settingsProgressCallback;
             if (pDetails.ContainsKey(TCPIP))
             {
                 // The type check is exact, so only Dictionary<string,string> is accepted for TCPIP
@@ -1581,11 +1580,11 @@ namespace RenviNix
                     lock (locker)
                     {
                         Name = doc.SelectSingleNode("/Status/Name").InnerText.Replace("\r\n", "").Trim();
-                        string tempFirmwareStr = doc.SelectSingleNode("/Status/Firmware/Version").FirstChild.Value.Replace("\r\n", "").Trim();
-                        string tempHostStr = doc.SelectSingleNode("/Status/Firmware/Host").FirstChild.Value.Replace("\r\n", "").Trim();
-                        string networkStatus = doc.SelectSingleNode("/Status/Connection/status").FirstChild.Value.Replace("\r\n", "").Trim();
-                        string wirelessStatus = doc.SelectSingleNode("/Status/Connection/wireless").FirstChild.Value.Replace("\r\n", "").Trim();
-                        string adhocStatus = doc.SelectSingleNode("/Status/Profile/Adhoc").FirstChild.Value.Replace("\r\n", "").Trim();
+                        string tempFirmwareStr = doc.SelectSingleNode("/Status/Firmware/Version").InnerText.Replace("\r\n", "").Trim();
+                        string tempHostStr = doc.SelectSingleNode("/Status/Firmware/Host").InnerText.Replace("\r\n", "").Trim();
+                        string networkStatus = doc.SelectSingleNode("/Status/Connection/status").InnerText.Replace("\r\n", "").Trim();
+                        string wirelessStatus = doc.SelectSingleNode("/Status/Connection/wireless").InnerText.Replace("\r\n", "").Trim();
+                        string adhocStatus = doc.SelectSingleNode("/Status/Profile/Adhoc").InnerText.Replace("\r\n", "").Trim();
 
                         _Signal = doc.SelectSingleNode("/Status/Wireless/SignalStrength").InnerText.Replace("\r\n", "").Trim();
                         MacAddress = doc.SelectSingleNode("/Status/Profile/MAC").InnerText.Replace("\r\n", "").Trim();
@@ -1621,7 +1620,7 @@ namespace RenviNix
                             ConnectionType = SpeakerConnectionType.WiredConnection;
                         }
 
-                        string ssid = doc.SelectSingleNode("/Status/Profile/SSID").FirstChild.Value.Replace("\r\n", "").Trim();
+                        string ssid = doc.SelectSingleNode("/Status/Profile/SSID").InnerText.Replace("\r\n", "").Trim();
                         // Same hex detection as the SSID getter. In this case the cache is loaded
                         // synchronously, so the decoded name is available right away. The last
                         // matching entry wins.
@@ -1657,7 +1656,7 @@ namespace RenviNix
                         }
                         _SSID = ssid;
 
-                        this.Encryption = doc.SelectSingleNode("/Status/Profile/Encryption").FirstChild.Value.Replace("\r\n", "").Trim();
+                        this.Encryption = doc.SelectSingleNode("/Status/Profile/Encryption").InnerText.Replace("\r\n", "").Trim();
                         _log.InfoFormat("hostversion String:{0}", tempHostStr);
                         _log.InfoFormat("Firmware Version:={0}", this.FullFirmwareVersion);
                         _log.InfoFormat("Speaker Device's status:=" + networkStatus, new object[0]);
@@ -1707,7 +1706,7 @@ namespace RenviNix
             // Drops any text in front of the first '<' so that only the XML part of the body is
             // returned.
             int xmlStart = body.IndexOf("<");
-            if (xmlStart > 0)
+            if (xmlStart >= 0)
                 ret = body.Substring(xmlStart);
 
             if (string.IsNullOrEmpty(ret))
@@ -1844,9 +1843,11 @@ namespace RenviNix
                 switch (Encryption)
                 {
                     case "WPA":
+                    case "WPAPSK":
                         security = "WPAPSK";
                         break;
                     case "WPA2":
+                    case "WPA2PSK":
                         security = "WPA2PSK";
                         break;
                     case "WEP":

@@ -166,7 +166,7 @@ namespace RenviNix
             }
             internal set
             {
-                if (value != SpeakerConnectionType.AdhocConnection || value != SpeakerConnectionType.ApConnection)
+                if (value != SpeakerConnectionType.AdhocConnection && value != SpeakerConnectionType.ApConnection)
                 {
                     base.ConnectionType = value;
                 }

@@ -22,6 +22,10 @@ namespace Servers
                     // argument: the folder to serve (firmware.xml, image zips, firmware files)
                     server = new DdsStandIn(args.Length > 2 ? args[2] : ".");
                     break;
+                case "appcast":
+                    // argument: the folder holding appcast.xml
+                    server = new AppcastServer(args.Length > 2 ? args[2] : ".");
+                    break;
                 case "registration":
                 {
                     // arguments: the factory's serial numbers as SHORTMAC=SERIAL (e.g. AABBCC=SN123)
@@ -43,6 +47,20 @@ namespace Servers
                         speaker.AddNetwork(args[i].Split('=')[0], args[i].Contains("=") ? args[i].Substring(args[i].IndexOf('=') + 1) : null);
                     server = speaker;
                     break;
+                }
+                case "speaker":
+                {
+                    // arguments: name mac, then the networks it sees as SSID (open) or SSID=PASSPHRASE
+                    // (WPA2PSK AES); its address for the program is 127.0.0.1:<port>
+                    var speaker = new SpeakerServer(args.Length > 2 ? args[2] : "Speaker", args.Length > 3 ? args[3] : "EC:66:D1:00:00:01");
+                    for (int i = 4; i < args.Length; i++)
+                        speaker.AddNetwork(args[i].Split('=')[0], args[i].Contains("=") ? "WPA2PSK" : "NONE", "AES",
+                            args[i].Contains("=") ? args[i].Substring(args[i].IndexOf('=') + 1) : "");
+                    speaker.Start(port);
+                    Console.WriteLine("speaker listening on {0}; Enter stops it", speaker.BaseAddress);
+                    Console.ReadLine();
+                    speaker.Dispose();
+                    return 0;
                 }
                 default:
                     Console.Error.WriteLine("unknown server: " + args[0]);

@@ -81,6 +81,10 @@ namespace EvviLio.Classes
                     return new ucAddNewDevice_WhatColourIsTheLED();
                 case DeviceConfigViewItem.AddNewDevice_WhichSpeakerAreYouTryingToSetup:
                     return new ucAddNewDevice_WhichSpeakerAreYouTryingToSetup();
+                case DeviceConfigViewItem.AddNewDevice_ThereAreNoListeningPortPluginDevices:
+                    return new ucAddNewDevice_ThereAreNoListeningPortPluginDevices();
+                case DeviceConfigViewItem.AddNewDevice_JoiningTheSpeakerToYourHomeNetwork:
+                    return new ucAddNewDevice_JoiningTheSpeakerToYourHomeNetwork();
                 case DeviceConfigViewItem.DeviceInfoSettings:
                     return new ucDeviceInfoSettings();
                 // Both DeviceInfoSettings variants reuse ucDeviceInfoSettings and differ only in
@@ -186,6 +190,10 @@ namespace EvviLio.Classes
                     return new ucFirmware_WhatsNew();
                 case FirmwareUpdateViewItem.Firmware_ZeppelinNeedsNewFirmware:
                     return new ucFirmware_ZeppelinNeedsNewFirmware();
+                case FirmwareUpdateViewItem.Firmware_ReplugSpeakerCable:
+                    return new ucFirmware_ReplugSpeakerCable();
+                case FirmwareUpdateViewItem.Firmware_CheckConnectionWhileUpdating:
+                    return new ucFirmware_CheckConnectionWhileUpdating();
                 default:
                     return null;
             }

@@ -54,7 +54,9 @@ namespace EvviLio.Common
 			AddNewDevice_WhichSpeakerAreYouTryingToSetup,
 			DeviceInfoSettings,
 			DeviceInfoSettings_Firmware,
-			DeviceInfoSettings_Settings
+			DeviceInfoSettings_Settings,
+			AddNewDevice_ThereAreNoListeningPortPluginDevices,
+			AddNewDevice_JoiningTheSpeakerToYourHomeNetwork
 		}
 		public enum DeviceSelectorViewItem
 		{
@@ -101,7 +103,9 @@ namespace EvviLio.Common
 			Firmware_UnresponsiveReset,
 			Firmware_UpdateComplete,
 			Firmware_WhatsNew,
-			Firmware_ZeppelinNeedsNewFirmware
+			Firmware_ZeppelinNeedsNewFirmware,
+			Firmware_ReplugSpeakerCable,
+			Firmware_CheckConnectionWhileUpdating
 		}
 		/// <summary>
 		/// Registration screens; the service keeps the current one in CurrentRegistrationState.

@@ -31,11 +31,19 @@ namespace EvviLio.Common
       }
 
       /// <summary>
-      /// Only raises FinishedGettingDetails; none of the private gatherers below are called from
-      /// here.
+      /// Adds every profile extra below to the updater's profile in turn, then raises
+      /// FinishedGettingDetails. HasTouchInput and GetDpi run on the window's dispatcher.
       /// </summary>
       public void GetAllProfilingExtras()
       {
+         UsesWlan();
+         GetNicInformation();
+         DidInstallDotNet();
+         IsRunningAsAdmin();
+         HasTouchInput();
+         GetDpi();
+         GetNetworkDiscoveryStatus();
+
          if(FinishedGettingDetails != null)
          {
             FinishedGettingDetails(this, null);

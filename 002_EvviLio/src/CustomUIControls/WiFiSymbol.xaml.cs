@@ -25,21 +25,21 @@ namespace EvviLio.CustomUIControls
             this.image.Visibility = Visibility.Visible;
             switch (strength)
             {
-                case SpeakerWirelessStrengthType.Poor:
+                case SpeakerWirelessStrengthType.poorWireless:
                     // Each key must match a BitmapImage key in this control's XAML resources; a
                     // missing key leaves Source null.
                     this.image.Source = this.Resources["wifi_symbol_poor"] as BitmapImage;
                     break;
 
-                case SpeakerWirelessStrengthType.Low:
+                case SpeakerWirelessStrengthType.marginalWireless:
                     this.image.Source = this.Resources["wifi_symbol_low"] as BitmapImage;
                     break;
 
-                case SpeakerWirelessStrengthType.Medium:
+                case SpeakerWirelessStrengthType.goodWireless:
                     this.image.Source = this.Resources["wifi_symbol_medium"] as BitmapImage;
                     break;
 
-                case SpeakerWirelessStrengthType.Full:
+                case SpeakerWirelessStrengthType.excellentWireless:
                     this.image.Source = this.Resources["wifi_symbol_full"] as BitmapImage;
                     break;
 

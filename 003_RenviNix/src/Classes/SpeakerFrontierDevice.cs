@@ -148,13 +148,13 @@ namespace RenviNix.Classes
 
             switch (connectionType)
             {
-                case NetworkConnectionType.AP:
+                case NetworkConnectionType.Ap:
                     spkrConnection = SpeakerConnectionType.ApConnection;
                     break;
-                case NetworkConnectionType.ETH:
+                case NetworkConnectionType.Ethernet:
                     spkrConnection = SpeakerConnectionType.WiredConnection;
                     break;
-                case NetworkConnectionType.WLAN:
+                case NetworkConnectionType.Wlan:
                     spkrConnection = SpeakerConnectionType.WirelessConnection;
                     break;
                 default:
@@ -417,12 +417,12 @@ namespace RenviNix.Classes
                     netModel.WlanAuthorization = (WlanAuthorizationType)(-1);
                 }
 
-                // Any tag containing "Psk" maps to WEP encryption here, before AES and TKIP are
-                // checked.
+                // Any tag containing "Psk" or "Wep" maps to Psk encryption here, before AES and
+                // TKIP are checked.
                 if (encryptionOptions.IndexOf("Psk", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     encryptionOptions.IndexOf("Wep", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                    netModel.WlanEncryption = WlanEncryptionType.Wep;
+                    netModel.WlanEncryption = WlanEncryptionType.Psk;
                 }
                 else if (encryptionOptions.IndexOf("Aes", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
@@ -443,9 +443,6 @@ namespace RenviNix.Classes
             return netModel;
         }
 
-        /// <summary>
-        /// The return value is inverted: true means the other speaker is NOT the same device.
-        /// </summary>
         public bool CheckForEqualSpeaker(ISpeakerDevice differentSpeaker)
         {
             var myMacAddress = _infoInterface.MacAddress;
@@ -464,11 +461,11 @@ namespace RenviNix.Classes
             if (otherFirmware.IndexOf(myFirmware, StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 _log.Info("Device is same Firmware - Checking Mac");
-                return !SameDeviceMac(myMacAddress, otherMacAddress);
+                return SameDeviceMac(myMacAddress, otherMacAddress);
             }
 
             _log.Info("Device is NOT same Mac and Firmware - Returning failure state");
-            return true;
+            return false;
         }
 
         /// <summary>

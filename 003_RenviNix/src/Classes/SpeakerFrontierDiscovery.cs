@@ -61,6 +61,10 @@ namespace RenviNix.Classes
                 discovererFactory.Get<UPnPDeviceInterfaceDiscoverer>());
             _wrappedDiscoverer.AddDeviceInterfaceDiscoverer(
                 discovererFactory.Get<FrontierSoftApDeviceInterfaceDiscoverer>());
+            _wrappedDiscoverer.AddDeviceInterfaceDiscoverer(
+                discovererFactory.Get<HidDeviceInterfaceDiscoverer>());
+            _wrappedDiscoverer.AddDeviceInterfaceDiscoverer(
+                discovererFactory.Get<BlueCreationDeviceInterfaceDiscoverer>());
         }
 
         public bool StartScanning()

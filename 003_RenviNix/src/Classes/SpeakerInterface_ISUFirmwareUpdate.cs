@@ -89,15 +89,15 @@ namespace RenviNix.Classes
 
             switch (e.ErrorCode)
             {
-                case FirmwareUpdateFailureEventArgs.ErrorCodes.DownloadingFailed:
+                case FirmwareUpdateFailureEventArgs.ErrorCodes.NotReady:
                     _callbackImplementation.FirmwareError(_device, ErrorStates.DownloadError);
                     break;
-                case FirmwareUpdateFailureEventArgs.ErrorCodes.LostDeviceDuringInstall:
+                case FirmwareUpdateFailureEventArgs.ErrorCodes.DeviceLost:
                     _callbackImplementation.FirmwareError(_device, ErrorStates.LostDevice);
                     break;
                 // A failure the speaker reports itself is passed on with ErrorStates.None, the
                 // same as unknown codes.
-                case FirmwareUpdateFailureEventArgs.ErrorCodes.SpeakerReportedFailure:
+                case FirmwareUpdateFailureEventArgs.ErrorCodes.FirmwareError:
                     _callbackImplementation.FirmwareError(_device, ErrorStates.None);
                     break;
                 default:

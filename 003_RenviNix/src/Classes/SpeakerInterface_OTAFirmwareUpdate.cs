@@ -501,7 +501,7 @@ namespace RenviNix.Classes
                     {
                         // Once finish has been seen the speaker network goes off probably
                         // Need to stop checking
-                        if (seenFinish != 0)
+                        if (seenFinish < 2)
                         {
                             _log.Info("Seen finish at least once so safely exiting the loop");
                             break;
@@ -515,6 +515,7 @@ namespace RenviNix.Classes
             }
 
             webClient.Dispose();
+            _speakerDevice.FirmwareUpdateIsInProgress = false;
 
             // The result depends only on the success flag from the last poll that parsed. If no
             // poll ever parsed, it stays "NO" and this returns false.

@@ -22,6 +22,15 @@ namespace RenviNix.Interfaces
         /// not be renumbered.
         /// </summary>
         PingConnection = 6,
+        /// <summary>
+        /// From here on: states the program's views test for; no discoverer of this library
+        /// reports them yet.
+        /// </summary>
+        Bluetooth = 7,
+        BluetoothLowEnergy = 8,
+        Off = 9,
+        WifiFirmwareUpdate = 10,
+        FirmwareUpdateCancelledState = 11,
     }
 
     /// <summary>

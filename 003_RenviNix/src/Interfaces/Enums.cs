@@ -37,6 +37,16 @@ namespace RenviNix.Interfaces
 		void TotalSteps(int pTotalSteps);
     }
 
+	/// <summary>
+	/// The value IFirmwareInitiate.FIRMWARE_TYPE gives for each kind of update.
+	/// </summary>
+	public enum FIRMWARE_TYPE
+	{
+		INTERFACE_USB = 0,
+		INTERFACE_OTA = 1,
+		INTERFACE_ISU = 2,
+	}
+
 	public enum ErrorStates
 	{
 		None,

@@ -69,7 +69,7 @@ namespace EvviLio.Classes.UserControlView
         public void onDeviceFound(ISpeakerDevice pDevice)
         {
             // USB devices that may not be shown are dropped before any UI work.
-            if (pDevice.ConnectionType == SpeakerConnectionType.Usb && !pDevice.CheckIfCanDisplayUsb()) { return; }
+            if (pDevice.ConnectionType == SpeakerConnectionType.UsbConnection && !pDevice.CheckIfCanDisplayUsb()) { return; }
 
 
             // Invoke is synchronous, so the caller waits until the item is placed.
@@ -128,7 +128,7 @@ namespace EvviLio.Classes.UserControlView
             var slaveControl = new ucSpeakerDeviceViewItem();
             slaveControl.SetSpeakerDevice(pDevice, m_uiService);
 
-            if (slaveControl.SpeakerDevice.ConnectionType == SpeakerConnectionType.Usb)
+            if (slaveControl.SpeakerDevice.ConnectionType == SpeakerConnectionType.UsbConnection)
             {
                 // USB devices are dimmed and their name is shown through a resource format.
                 slaveControl.imgSpeakerImage.Opacity = 0.5;

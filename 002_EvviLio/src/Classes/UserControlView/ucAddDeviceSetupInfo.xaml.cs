@@ -163,7 +163,7 @@ namespace EvviLio.Classes.UserControlView
 
             // A speaker on a network (wired) connection goes to the remove-cable step. Otherwise,
             // setting BeginTimer starts the reappearance timeout in the sending view.
-            if (speakerDevice.ConnectionType == SpeakerConnectionType.Network)
+            if (speakerDevice.ConnectionType == SpeakerConnectionType.WiredConnection)
             {
                 m_uiService.LoadDeviceConfigViewItem(DeviceConfigViewItem.AddNewDevice_RemoveEthernetCable, viewModel);
             }

@@ -18,6 +18,10 @@ namespace EvviLio.Classes.UserControlView
 
 		private IUIService m_uiService;
 		private ISpeakerDeviceViewItem m_pDevice;
+		/// <summary>
+		/// The speaker's own name rule; set on Loaded, null before.
+		/// </summary>
+		private IValidator m_nameValidator;
 
 		#endregion
 
@@ -54,6 +58,7 @@ namespace EvviLio.Classes.UserControlView
 		{
 			if (m_pDevice != null && m_pDevice.SpeakerDevice != null)
 			{
+				m_nameValidator = new DeviceNameValidator(m_pDevice.SpeakerDevice, "name");
 				// Devices where IsZD2B is true accept any character and up to 63 of them; all
 				// others are limited to 30.
 				ViewModel.AllowAnyCharacter = m_pDevice.SpeakerDevice.IsZD2B();
@@ -82,6 +87,14 @@ namespace EvviLio.Classes.UserControlView
 
 		private void txtDeviceName_TextChanged(object sender, TextChangedEventArgs e)
 		{
+			// A character the speaker does not allow is refused (the validator says which) and the
+			// box goes back to the last accepted name.
+			if (m_nameValidator != null && !m_nameValidator.IsValid(txtDeviceName.Text))
+			{
+				txtDeviceName.GetBindingExpression(TextBox.TextProperty).UpdateTarget();
+				return;
+			}
+
 			// The binding is Explicit, so the text is pushed here before the flag and the event
 			// read ViewModel.Name. Subscribers get the name trimmed.
 			txtDeviceName.GetBindingExpression(TextBox.TextProperty).UpdateSource();

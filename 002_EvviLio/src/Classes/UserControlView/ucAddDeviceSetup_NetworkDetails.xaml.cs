@@ -511,11 +511,11 @@ namespace EvviLio.Classes.UserControlView
         private void CallToScan()
         {
             // A new scan is requested only while scanning is on and the device is connected or
-            // uses a Client or ClientService connection type. Otherwise the scan chain stops here.
+            // is reached on its own access point or by cable. Otherwise the scan chain stops here.
             if (m_pDevice != null && m_pDevice.SpeakerDevice != null && doScanning &&
                     (m_pDevice.SpeakerDevice.IsConnected ||
-                     m_pDevice.SpeakerDevice.ConnectionType == SpeakerConnectionType.Client ||
-                     m_pDevice.SpeakerDevice.ConnectionType == SpeakerConnectionType.ClientService))
+                     m_pDevice.SpeakerDevice.ConnectionType == SpeakerConnectionType.ApConnection ||
+                     m_pDevice.SpeakerDevice.ConnectionType == SpeakerConnectionType.WiredConnection))
             {
                 m_pDevice.SpeakerDevice.GetWirelessScans(WirelessScansCallback);
             }

@@ -6,6 +6,8 @@ using EvviLio.Classes.Model;
 using Logger.Core;
 using EvviLio.Classes.Controller;
 using EvviLio.ClassExtentions;
+using EvviLio.Classes.ViewModel;
+using DdsBase.Portable;
 
 namespace EvviLio.Classes.UserControlView
 {
@@ -15,6 +17,7 @@ namespace EvviLio.Classes.UserControlView
     public partial class ucAddNewDevice_GettingStarted : UserControl, Interfaces.View.IDeviceConfigViewItem
     {
         private EvviLio.Interfaces.IUIService m_uiService;
+        private vmAddNewDevice_GettingStarted ViewModel;
 
         public ucAddNewDevice_GettingStarted()
         {
@@ -54,6 +57,13 @@ namespace EvviLio.Classes.UserControlView
             m_uiService.LoadDeviceConfigViewItem(Common.Enums.DeviceConfigViewItem.AddNewDevice_WhichSpeakerAreYouTryingToSetup);
         }
 
+        private void btnWatchVideo_Click(object sender, RoutedEventArgs e)
+        {
+            // Shown only once the view model has found the video reachable; blocks until the video
+            // window closes.
+            VideoControl.ShowVideo(Window.GetWindow(this), ViewModel.GettingStartedVideoUrl);
+        }
+
         void WirelessStateController_WirelessFoundEvent(object sender, WirelessStateController.WirelessFoundEventArgs e)
         {
             // Only a lost connection navigates. FoundWireless true is ignored.
@@ -73,6 +83,11 @@ namespace EvviLio.Classes.UserControlView
         public void InitializeView(Interfaces.View.ISpeakerDeviceViewItem selectedDevice, IUIService uiService, object stateData)
         {
             m_uiService = uiService;
+
+            // The view model checks in the background whether the getting-started video can be
+            // played; the video button follows its CanView.
+            ViewModel = new vmAddNewDevice_GettingStarted(((IDdsProvider)new DdsProvider()).GetDdsBase().GetSupportUrl("video"));
+            DataContext = ViewModel;
         }
 
         #endregion

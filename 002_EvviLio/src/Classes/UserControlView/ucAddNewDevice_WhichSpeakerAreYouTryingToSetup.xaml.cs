@@ -272,6 +272,12 @@ namespace EvviLio.Classes.UserControlView
         {
             // Only the service is kept; this page does not use selectedDevice or stateData.
             m_uiService = uiService;
+
+            // One tile per speaker package the catalogue holds.
+            foreach (SpeakerInfoPackage package in SpeakerInfoManager.Instance.AvailablePackages())
+            {
+                AddPackage(package);
+            }
         }
 
         #endregion

@@ -82,12 +82,12 @@ namespace EvviLio.Classes.UserControlView
                 // resource text.
                 this.txtNetworkName.Text = m_pDevice.SpeakerDevice.SSID;
 
-                if (m_pDevice.SpeakerDevice.ConnectionType == SpeakerConnectionType.Ethernet)
+                if (m_pDevice.SpeakerDevice.ConnectionType == SpeakerConnectionType.WiredConnection)
                 {
                     this.txtNetworkName.Text = EvviLio.Resources.MainResource.EDT_003_01;
                     this.imgEthernet.Visibility = Visibility.Visible;
                 }
-                else if (m_pDevice.SpeakerDevice.ConnectionType == SpeakerConnectionType.WiFi)
+                else if (m_pDevice.SpeakerDevice.ConnectionType == SpeakerConnectionType.WirelessConnection)
                 {
                     this.imgWiFi.Visibility = Visibility.Visible;
                     this.imgWiFi.SetStrength(m_pDevice.SpeakerDevice.Signal);
@@ -139,7 +139,7 @@ namespace EvviLio.Classes.UserControlView
             // Ethernet card; every other type gets the WiFi card.
             SpeakerInfoPackage pInfoPackage = m_pDevice.SpeakerDevice.InfoPackage();
             if (pInfoPackage == null) return;   //No data to view
-            m_uiService.LoadHelpCardViewItem(m_pDevice.SpeakerDevice.ConnectionType == SpeakerConnectionType.Ethernet ? ConfigHelpCardViewItem.Help_EditEthernetConnection : ConfigHelpCardViewItem.Help_EditWiFiNetwork, pInfoPackage);
+            m_uiService.LoadHelpCardViewItem(m_pDevice.SpeakerDevice.ConnectionType == SpeakerConnectionType.WiredConnection ? ConfigHelpCardViewItem.DeviceInfoSettings_EditEthernetConnectionHelp : ConfigHelpCardViewItem.DeviceInfoSettings_EditWiFiNetworkHelp, pInfoPackage);
         }
         #endregion
     } 

@@ -41,7 +41,7 @@ namespace EvviLio.Classes.UserControlView
             var firmware = FirmwareUpdateInterface as RenviNix.Interfaces.IFirmwareInitiate;
 
             // ISU images have their own update screen.
-            if (firmware?.FIRMWARE_TYPE == RenviNix.Interfaces.FirmwareImageType.ISU)
+            if (firmware?.FIRMWARE_TYPE == (int)RenviNix.Interfaces.FIRMWARE_TYPE.INTERFACE_ISU)
             {
                 uiViewFlow = FirmwareUpdateViewItem.Firmware_IsuFirmwareUpdate;
             }

@@ -92,7 +92,7 @@ namespace EvviLio.Classes.UserControlView
 
             // Mass-storage speakers are updated over USB, others over the air. stateData travels
             // with either as SpeakerPackage.
-            if (selectedDevice.SpeakerDevice.ConnectionType == RenviNix.Interfaces.SpeakerConnectionType.SpeakerConnectionTypeMassStorage)
+            if (selectedDevice.SpeakerDevice.ConnectionType == RenviNix.Interfaces.SpeakerConnectionType.UsbConnection)
             {
                 _firmwareUpdateInterface = new SpeakerInterface_USBFirmwareUpdate() { SpeakerPackage = stateData };
             }

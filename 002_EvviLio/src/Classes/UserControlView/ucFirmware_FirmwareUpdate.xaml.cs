@@ -276,10 +276,10 @@ namespace EvviLio.Classes.UserControlView
                 // other code keeps the folder for the download-interrupted screen.
                 case 301:
                 case 403:
-                    FirmwareError(null, ErrorStates.FILE_CORRUPT);
+                    FirmwareError(null, ErrorStates.FileCorrupt);
                     break;
                 default:
-                    FirmwareError(null, ErrorStates.DOWNLOAD_ERROR);
+                    FirmwareError(null, ErrorStates.DownloadError);
                     break;
             }
         }
@@ -319,21 +319,21 @@ namespace EvviLio.Classes.UserControlView
             // unresponsive states delete it.
             switch (pError)
             {
-                case ErrorStates.DOWNLOAD_ERROR:
+                case ErrorStates.DownloadError:
                     _log.Error("FirmwareError:: Download produced an error");
                     m_uiService.LoadFirmwareUpdateViewItem(Common.Enums.FirmwareUpdateViewItem.Firmware_DownloadInterrupted, _firmwareUpdateInterface);
                     break;
-                case ErrorStates.FILE_CORRUPT:
+                case ErrorStates.FileCorrupt:
                     _log.Error("FirmwareError:: File is corrupt");
                     currentPackage.DumpFirmwareFolder();
                     m_uiService.LoadFirmwareUpdateViewItem(Common.Enums.FirmwareUpdateViewItem.Firmware_FileCorrupt, _firmwareUpdateInterface);
                     break;
-                case ErrorStates.DEVICE_LOST:
+                case ErrorStates.LostDevice:
                     _log.Error("FirmwareError:: Device has been lost");
                     currentPackage.DumpFirmwareFolder();
                     m_uiService.LoadFirmwareUpdateViewItem(Common.Enums.FirmwareUpdateViewItem.Firmware_LostYourDevice, _firmwareUpdateInterface);
                     break;
-                case ErrorStates.UNRESPONSIVE_DEVICE:
+                case ErrorStates.RespondsPing:
                     _log.Error("FirmwareError:: Device responding to ping");
                     currentPackage.DumpFirmwareFolder();
                     m_uiService.LoadFirmwareUpdateViewItem(Common.Enums.FirmwareUpdateViewItem.Firmware_Unresponsive, _firmwareUpdateInterface);

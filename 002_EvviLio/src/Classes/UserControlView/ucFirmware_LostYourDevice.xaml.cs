@@ -29,7 +29,7 @@ namespace EvviLio.Classes.UserControlView
 			// A USB update retries from the replug cable screen, and any other type retries from
 			// the connection check screen. The same object is handed back so the retry keeps its
 			// state. If the object is null or has another type, the cast throws.
-			m_uiService.LoadFirmwareUpdateViewItem((((IFirmwareInitiate)FirmwareUpdateInterface).FIRMWARE_TYPE == Common.Enums.Firmware.UPDATE_FIRMWARE_TYPE.UPDATE_FIRMWARE_TYPE_USB ? FirmwareUpdateViewItem.Firmware_ReplugSpeakerCable : FirmwareUpdateViewItem.Firmware_CheckConnectionWhileUpdating), FirmwareUpdateInterface);
+			m_uiService.LoadFirmwareUpdateViewItem((((IFirmwareInitiate)FirmwareUpdateInterface).FIRMWARE_TYPE == (int)FIRMWARE_TYPE.INTERFACE_USB ? FirmwareUpdateViewItem.Firmware_ReplugSpeakerCable : FirmwareUpdateViewItem.Firmware_CheckConnectionWhileUpdating), FirmwareUpdateInterface);
 		    grdButtons.IsHitTestVisible = false;
 		}
 

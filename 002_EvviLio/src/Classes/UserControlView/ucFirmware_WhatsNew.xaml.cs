@@ -248,7 +248,7 @@ namespace EvviLio.Classes.UserControlView
 
             if (m_pDevice != null && m_pDevice.SpeakerDevice != null)
             {
-                switch (m_pDevice.SpeakerDevice.GetFlowDetail())
+                switch ((SpeakerModelFlow)m_pDevice.SpeakerDevice.GetFlowDetail())
                 {
                     case SpeakerModelFlow.Zep:
                         enumValue = FirmwareUpdateViewItem.Firmware_FirmwareUpdate;
@@ -294,7 +294,7 @@ namespace EvviLio.Classes.UserControlView
                 _firmwareVersion = selectedDevice.SpeakerDevice.FullFirmwareVersion;
 
                 // No firmware version reported over WF, so treat the speaker as being on 1.00.00
-                if (String.IsNullOrEmpty(_firmwareVersion) && selectedDevice.SpeakerDevice.ConnectionType == SpeakerConnectionType.Wf)
+                if (String.IsNullOrEmpty(_firmwareVersion) && selectedDevice.SpeakerDevice.ConnectionType == SpeakerConnectionType.ApConnection)
                     _firmwareVersion = "1.00.00";
 
                 _releaseNotesUrl = selectedDevice.SpeakerDevice.FirmwareMetadataForKey("release_notes");

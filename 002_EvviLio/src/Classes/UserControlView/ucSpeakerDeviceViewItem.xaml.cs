@@ -336,6 +336,15 @@ namespace EvviLio.Classes.UserControlView
                             SetStatusButton();
                         }));
                     break;
+
+                case "PackageShift":
+                    // Raised once the speaker's package is known, so its picture can be shown.
+                    this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal,
+                        (Action)(() =>
+                        {
+                            imgSpeakerImage.Source = SpeakerDevice.Image("");
+                        }));
+                    break;
             }
         }
 

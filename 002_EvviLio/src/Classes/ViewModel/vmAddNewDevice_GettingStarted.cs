@@ -16,8 +16,8 @@ namespace EvviLio.Classes.ViewModel
 
         private readonly ILog _log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
         /// <summary>
-        /// This must be set before the constructor's background check reads it, because the value
-        /// is captured when the work item is queued.
+        /// Set from the constructor's argument before the background check is queued, because the
+        /// value is captured when the work item is queued.
         /// </summary>
         public string GettingStartedVideoUrl;
         private object serverUrl;
@@ -27,8 +27,9 @@ namespace EvviLio.Classes.ViewModel
 
         #region Constructor
 
-        public vmAddNewDevice_GettingStarted()
+        public vmAddNewDevice_GettingStarted(string videoUrl)
         {
+            GettingStartedVideoUrl = videoUrl;
             // Stays false until the background check finishes. If the player check fails, no check
             // is queued and it stays false.
             CanView = false;

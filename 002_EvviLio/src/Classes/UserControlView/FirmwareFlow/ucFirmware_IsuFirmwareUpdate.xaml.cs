@@ -116,12 +116,12 @@ namespace EvviLio.Classes.UserControlView.FirmwareFlow
 
             switch (pError)
             {
-                case ErrorStates.FirmwareUpdateDownloadError:
+                case ErrorStates.DownloadError:
                     _log.Error("FirmwareError:: Download error occurred");
                     errorState = Common.Enums.FirmwareUpdateViewItem.Firmware_DownloadInterrupted;
                     break;
 
-                case ErrorStates.DeviceTimedOut:
+                case ErrorStates.LostDevice:
                     _log.Error("FirmwareError:: Device has been lost");
                     errorState = Common.Enums.FirmwareUpdateViewItem.Firmware_LostYourDevice;
                     break;

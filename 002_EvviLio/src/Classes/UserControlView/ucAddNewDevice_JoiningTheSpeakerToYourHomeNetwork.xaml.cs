@@ -1,0 +1,73 @@
+using System.Windows;
+using System.Windows.Controls;
+using EvviLio.Classes.Controller;
+using EvviLio.Common.Enums;
+using EvviLio.Interfaces;
+using EvviLio.Interfaces.View;
+using EvviLio.Resources;
+using SpeakerInformationManager;
+
+namespace EvviLio.Classes.UserControlView
+{
+    /// <summary>
+    /// Add-new-speaker step after the LED pulse (all speakers but ZeppelinAir): the speaker now
+    /// appears in the speaker list, where it is chosen and set up; Next goes to the LED colour
+    /// question when it does not appear.
+    /// </summary>
+    public partial class ucAddNewDevice_JoiningTheSpeakerToYourHomeNetwork : UserControl, IDeviceConfigViewItem
+    {
+        private IUIService m_uiService;
+        private SpeakerInfoPackage _speakerPackage;
+
+        public ucAddNewDevice_JoiningTheSpeakerToYourHomeNetwork()
+        {
+            InitializeComponent();
+        }
+
+        private void UserControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            // Static event: removed again in Unloaded.
+            WirelessStateController.WirelessFoundEvent += WirelessStateController_WirelessFoundEvent;
+            m_uiService.CurrentUPnPState = DeviceConfigViewItem.AddNewDevice_JoiningTheSpeakerToYourHomeNetwork;
+        }
+
+        private void UserControl_Unloaded(object sender, RoutedEventArgs e)
+        {
+            WirelessStateController.WirelessFoundEvent -= WirelessStateController_WirelessFoundEvent;
+        }
+
+        private void btnNext_Click(object sender, RoutedEventArgs e)
+        {
+            grdButtons.IsHitTestVisible = false;
+            m_uiService.LoadDeviceConfigViewItem(DeviceConfigViewItem.AddNewDevice_WhatColourIsTheLED, _speakerPackage);
+        }
+
+        private void btnCancel_Click(object sender, RoutedEventArgs e)
+        {
+            grdButtons.IsHitTestVisible = false;
+            m_uiService.DeviceConfigCloseAction();
+        }
+
+        private void WirelessStateController_WirelessFoundEvent(object sender, WirelessStateController.WirelessFoundEventArgs e)
+        {
+            if (!e.FoundWireless)
+            {
+                m_uiService.LoadDeviceConfigViewItem(DeviceConfigViewItem.AddDeviceSetup_NoWifi, _speakerPackage);
+            }
+        }
+
+        #region IDeviceConfigViewItem
+        /// <summary>
+        /// stateData is the SpeakerInfoPackage chosen earlier in the flow.
+        /// </summary>
+        public void InitializeView(ISpeakerDeviceViewItem selectedDevice, IUIService uiService, object stateData)
+        {
+            m_uiService = uiService;
+            _speakerPackage = (SpeakerInfoPackage)stateData;
+
+            headerText.Text = string.Format(MainResource.SET_010_01, _speakerPackage.MetadataForKey("marketing_name"));
+            bodyText.Text = string.Format(MainResource.SET_010_02, _speakerPackage.MetadataForKey("marketing_name"));
+        }
+        #endregion
+    }
+}
