@@ -4,10 +4,7 @@
 // 127.0.0.1:PORT (app setting SpeakerPingAddress).
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Specialized;
-using System.Configuration;
 using System.Net;
-using System.Reflection;
 using System.Threading;
 using EvviLio.Classes.Controller;
 using EvviLio.Classes.Model;
@@ -176,7 +173,7 @@ namespace Tests
         /// </summary>
         private static ISpeakerDevice Discover(SpeakerServer speaker)
         {
-            SetAppSetting("SpeakerPingAddress", speaker.Address);
+            AppSettings.Set("SpeakerPingAddress", speaker.Address);
             ISpeakerDiscovery discovery = new SpeakerPingDiscovery();
             var found = new BlockingCollection<ISpeakerDevice>();
             discovery.OnDeviceFound += found.Add;
@@ -189,25 +186,6 @@ namespace Tests
             return device;
         }
 
-        /// <summary>
-        /// Mono builds AppSettings afresh from its cached configuration on every read, .NET
-        /// Framework hands out one cached, read-only collection.
-        /// </summary>
-        private static void SetAppSetting(string key, string value)
-        {
-            const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
-            object system = typeof(ConfigurationManager).GetField("configSystem", Any)?.GetValue(null);
-            var configuration = system?.GetType().GetProperty("Configuration", Any)?.GetValue(system, null) as Configuration;
-            if (configuration != null)
-            {
-                configuration.AppSettings.Settings.Remove(key);
-                configuration.AppSettings.Settings.Add(key, value);
-                return;
-            }
-            NameValueCollection settings = ConfigurationManager.AppSettings;
-            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", Any).SetValue(settings, false, null);
-            settings[key] = value;
-        }
 
         /// <summary>The list entry of a speaker, as the pages hand it to the controller.</summary>
         private class SpeakerItem : ISpeakerDeviceViewItem

@@ -6,11 +6,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Collections.Specialized;
-using System.Configuration;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using RenviNix.Classes;
 using RenviNix.Interfaces;
@@ -147,7 +144,7 @@ namespace Tests
         /// <summary>Starts a ping discovery pointed at the speaker.</summary>
         private static ISpeakerDevice Discover(SpeakerServer speaker, out ISpeakerDiscovery discovery, BlockingCollection<ISpeakerDevice> lost = null)
         {
-            SetAppSetting("SpeakerPingAddress", speaker.Address);
+            AppSettings.Set("SpeakerPingAddress", speaker.Address);
             discovery = new SpeakerPingDiscovery();
             var found = new BlockingCollection<ISpeakerDevice>();
             discovery.OnDeviceFound += found.Add;
@@ -179,25 +176,6 @@ namespace Tests
             return path;
         }
 
-        /// <summary>
-        /// Mono builds AppSettings afresh from its cached configuration on every read, .NET
-        /// Framework hands out one cached, read-only collection.
-        /// </summary>
-        private static void SetAppSetting(string key, string value)
-        {
-            const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
-            object system = typeof(ConfigurationManager).GetField("configSystem", Any)?.GetValue(null);
-            var configuration = system?.GetType().GetProperty("Configuration", Any)?.GetValue(system, null) as Configuration;
-            if (configuration != null)
-            {
-                configuration.AppSettings.Settings.Remove(key);
-                configuration.AppSettings.Settings.Add(key, value);
-                return;
-            }
-            NameValueCollection settings = ConfigurationManager.AppSettings;
-            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", Any).SetValue(settings, false, null);
-            settings[key] = value;
-        }
 
         private class SettingsCallback : ISettingsProgressCallback
         {

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Collections.Specialized;
-using System.Configuration;
 using System.IO;
 using System.Net;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -43,7 +40,7 @@ namespace Tests
                     SpeakerInfoManager.Instance.Reset();
                 Server = new DdsStandIn(Served);
                 Server.Start();
-                SetAppSetting("DDSBase", Server.BaseAddress);
+                AppSettings.Set("DDSBase", Server.BaseAddress);
                 WebRequest.RegisterPrefix(Server.BaseAddress + "/", new ZeroLengthCreator());
 
                 var images = new Dictionary<string, byte[]> { { "readme.txt", Readme } };
@@ -102,7 +99,7 @@ namespace Tests
                 if (SpeakerInfoManager.Instance != null)
                     SpeakerInfoManager.Instance.Reset();
                 Server.Dispose();
-                SetAppSetting("DDSBase", null);
+                AppSettings.Set("DDSBase", null);
                 try { Directory.Delete(Served, true); Directory.Delete(Cache, true); } catch (IOException) { }
             }
         }
@@ -294,31 +291,5 @@ namespace Tests
             }
         }
 
-        /// <summary>
-        /// The library reads its server address from the app settings; point them at the stand-in.
-        /// Mono builds AppSettings afresh from its cached configuration on every read, .NET
-        /// Framework hands out one cached, read-only collection.
-        /// </summary>
-        private static void SetAppSetting(string key, string value)
-        {
-            const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
-            var settings = ConfigurationManager.AppSettings;
-            var field = typeof(ConfigurationManager).GetField("configSystem", Any);
-            var system = field == null ? null : field.GetValue(null);
-            var property = system == null ? null : system.GetType().GetProperty("Configuration", Any);
-            var configuration = property == null ? null : property.GetValue(system, null) as Configuration;
-            if (configuration != null)
-            {
-                configuration.AppSettings.Settings.Remove(key);
-                if (value != null)
-                    configuration.AppSettings.Settings.Add(key, value);
-                return;
-            }
-            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", Any).SetValue(settings, false, null);
-            if (value == null)
-                settings.Remove(key);
-            else
-                settings[key] = value;
-        }
     }
 }
