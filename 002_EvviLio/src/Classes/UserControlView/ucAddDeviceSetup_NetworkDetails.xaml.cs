@@ -360,6 +360,12 @@ namespace EvviLio.Classes.UserControlView
         /// <param name="e"></param>
         private void txtOtherNetwork_Clicked(object sender, MouseButtonEventArgs e)
         {
+            // Every row's text carries this handler; only the last row is 'other'.
+            if (sender != null && grdNetworks.Items.IndexOf(((FrameworkElement)sender).DataContext) < grdNetworks.Items.Count - 1)
+            {
+                return;
+            }
+
             OtherNetworkText = string.Empty;
 
             // Clears the previous entry and re-runs the check, so the OK button starts disabled.
