@@ -171,7 +171,7 @@ namespace Tests
         /// Finds the speaker with the ping discovery (the one SpeakerDiscoveryFactory runs with
         /// includePing; the factory holds a WPF HwndSource and does not load under Mono).
         /// </summary>
-        private static ISpeakerDevice Discover(SpeakerServer speaker)
+        internal static ISpeakerDevice Discover(SpeakerServer speaker)
         {
             AppSettings.Set("SpeakerPingAddress", speaker.Address);
             ISpeakerDiscovery discovery = new SpeakerPingDiscovery();

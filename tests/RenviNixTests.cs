@@ -33,7 +33,7 @@ namespace Tests
                 Assert.Equal("Living Room", device.Name);
                 Assert.Equal("EC:66:D1:12:34:56", device.MacAddress);
                 Assert.Equal("EC66D1123456", device.SerialNo);
-                Assert.Equal("2.1 (4321)", device.FullFirmwareVersion);
+                Assert.Equal("2.1.0 (4321)", device.FullFirmwareVersion);
                 Assert.Equal("Home", device.SSID);
                 Assert.Equal("WPA2PSK AES", device.Encryption);
                 Assert.Equal(SpeakerWirelessStrengthType.goodWireless, device.Signal);

@@ -6,7 +6,9 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using EvviLio.ClassExtentions;
 using Ionic.Zip;
+using RenviNix.Interfaces;
 using Servers;
 using SpeakerInformationManager;
 using Xunit;
@@ -54,7 +56,7 @@ namespace Tests
                     FirmwareChecksum = BitConverter.ToString(md5.ComputeHash(File.ReadAllBytes(firmware))).Replace("-", "").ToLowerInvariant();
             }
 
-            public void WriteCatalogue(string version, string packageVersion)
+            public void WriteCatalogue(string version, string packageVersion, string whiteRange = "0x800000-0x8FFFFF")
             {
                 File.WriteAllText(Path.Combine(Served, DdsStandIn.CatalogueFile), string.Format(
 @"<?xml version=""1.0"" encoding=""utf-8""?>
@@ -66,10 +68,10 @@ namespace Tests
     <marketing_name>Zep Speaker</marketing_name>
     <firmware>2.0.0</firmware>
     <images><image platform=""mobile"">{2}/img/none.zip</image><image platform=""desktop"">{2}/img/Zep.zip</image></images>
-    <mac_ranges><mac_range color=""Black"">0x000000-0x7FFFFF</mac_range><mac_range color=""White"">0x800000-0x8FFFFF</mac_range></mac_ranges>
+    <mac_ranges><mac_range color=""Black"">0x000000-0x7FFFFF</mac_range><mac_range color=""White"">{4}</mac_range></mac_ranges>
     <firmware_dl firmware=""2.0.0"" checksum=""{3}"" update_type=""OTA""><url>{2}/fw/Zep_2.0.0.zip</url></firmware_dl>
   </Zep>
-</firmwares>", version, packageVersion, Server.BaseAddress, FirmwareChecksum));
+</firmwares>", version, packageVersion, Server.BaseAddress, FirmwareChecksum, whiteRange));
             }
 
             /// <summary>Starts the manager as the program does, and waits until the Black package has its images.</summary>
@@ -171,6 +173,40 @@ namespace Tests
                     Assert.Equal(step[2], manager.PackageForProductColor("Zep", "Black").MetadataForKey("package_version"));
                     WaitUntil(() => File.ReadAllText(cached).Contains("<package_version>" + step[2] + "<"));
                 }
+            }
+        }
+
+        /// <summary>
+        /// A speaker listed before the catalogue covers its MAC has no package yet, and gets it
+        /// once a catalogue that covers it has been read.
+        /// </summary>
+        [Fact]
+        public void SpeakerOutsideTheCatalogueGetsItsPackageOnceACatalogueCoversIt()
+        {
+            using (var dds = new Dds())
+            using (var speaker = new SpeakerServer("Den", "00:11:22:9A:00:01"))
+            {
+                dds.WriteCatalogue("1.2", "1");
+                var manager = dds.StartReady();
+                speaker.Start();
+                ISpeakerDevice device = EvviLioControllerTests.Discover(speaker);
+
+                Assert.Null(device.InfoPackage());
+
+                dds.WriteCatalogue("1.3", "2", "0x800000-0x9FFFFF");
+                var complete = new ManualResetEventSlim();
+                EventHandler<SpeakerInfoXmlCompleteEventArgs> handler = (s, e) => complete.Set();
+                SpeakerInfoManager.SpeakerInfoXmlComplete += handler;
+                try
+                {
+                    manager.CheckNewFirmwareXml();
+                    Assert.True(complete.Wait(15000), "catalogue not parsed");
+                }
+                finally
+                {
+                    SpeakerInfoManager.SpeakerInfoXmlComplete -= handler;
+                }
+                Assert.Equal("White", device.InfoPackage().MetadataForKey("color"));
             }
         }
 

@@ -45,6 +45,8 @@ namespace EvviLio
         private List<string> _nameExistsList = new List<string>();
         private bool _updatingDetails;
         private bool _firmwareUpdating;
+        /// <summary>Counts region views loaded, so one that navigates while initialised is not shown over its successor.</summary>
+        private int _viewsLoaded;
 
         /// <summary>Closes the error box that is open, as if no button was chosen.</summary>
         public event EventHandler CloseErrorBox;
@@ -198,7 +200,12 @@ namespace EvviLio
                     _log.WarnFormat("LoadDeviceConfigViewItem:: no view for {0}", deviceConfigViewType);
                     return;
                 }
+                int load = ++_viewsLoaded;
                 view.InitializeView(_selectedDevice, this, stateData);
+                if (load != _viewsLoaded)
+                {
+                    return;
+                }
                 ShowView(DeviceConfigRegion, view);
             });
         }
@@ -214,7 +221,12 @@ namespace EvviLio
                     return;
                 }
                 SetFirmwareUpdating(true);
+                int load = ++_viewsLoaded;
                 view.InitializeView(_selectedDevice, this, stateData);
+                if (load != _viewsLoaded)
+                {
+                    return;
+                }
                 ShowView(FirmwareUpdateRegion, view);
             });
         }
@@ -233,7 +245,12 @@ namespace EvviLio
                     _log.WarnFormat("LoadRegisterDeviceViewItem:: no view for {0}", registerDeviceViewType);
                     return;
                 }
+                int load = ++_viewsLoaded;
                 view.InitializeView(_selectedDevice, this, stateData);
+                if (load != _viewsLoaded)
+                {
+                    return;
+                }
                 if (registerDeviceViewType != RegisterDeviceViewItem.RegisterDevice_MasterView)
                 {
                     IRegisterDeviceViewItem masterView = RegisterDeviceRegion.Content as IRegisterDeviceViewItem ??

@@ -40,6 +40,12 @@ namespace Examples.Bootstrapper
         public MainViewModel(BootstrapperApplication bootstrapper)
         {
             Option = new Option(bootstrapper.Command.GetCommandLineArgs());
+            // The engine keeps /quiet, /q, /silent, /s and /passive to itself and reports a quiet
+            // or embedded run as its display mode: that run is silent, and so an install.
+            if (bootstrapper.Command.Display == Display.None || bootstrapper.Command.Display == Display.Embedded)
+            {
+                Option.Silent = Option.Install = true;
+            }
 
             if (Option.Silent)
             {
@@ -73,7 +79,7 @@ namespace Examples.Bootstrapper
 
             // Named manual-reset event that marks this setup as running; it is closed only after a
             // successful non-upgrade install.
-            _sEvent = new EventWaitHandle(false, EventResetMode.ManualReset, "fabrikamcontrolinstaller#startup",
+            _sEvent = new EventWaitHandle(false, EventResetMode.ManualReset, "bwcontrolinstaller#startup",
                                          out tmpResult);
         }
 

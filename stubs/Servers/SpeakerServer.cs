@@ -46,7 +46,7 @@ namespace Servers
         private int _modules, _module, _progress;
         private bool _flashing, _finished, _success;
 
-        public SpeakerServer(string name, string macAddress, string firmwareVersion = "1.0.4321", string hostVersion = "2.1")
+        public SpeakerServer(string name, string macAddress, string firmwareVersion = "1.0.4321", string hostVersion = "2.1.0")
         {
             Name = name;
             MacAddress = macAddress;

@@ -78,9 +78,9 @@ namespace EvviLio.ClassExtentions {
             string shortFwVer = pDevice.ShortFirmwareVersion();
             string serial = pDevice.SerialNo;
             SpeakerInformationManager.SpeakerInfoPackage package = SpeakerInformationManager.SpeakerInfoManager.Instance.PackageForMAC(pDevice.MacAddress, shortFwVer, serial);
-            // Without firmware version or serial the package is returned but not cached, so a
-            // later call can look it up again with full details.
-            if (string.IsNullOrEmpty(shortFwVer) || string.IsNullOrEmpty(serial)) {
+            // Without firmware version, serial or a package yet, the result is returned but not
+            // cached, so a later call can look it up again once details and catalogue are there.
+            if (string.IsNullOrEmpty(shortFwVer) || string.IsNullOrEmpty(serial) || package == null) {
                 return package;
             }
 

@@ -8,15 +8,17 @@ namespace EvviLio.CustomUIControls
         #region Dependency Properties
 
         /// <summary>
-        /// These have no explicit default, so they start at false and Visible. The callbacks run
-        /// only on a change, so until a value is set a getter can disagree with the inner button.
-        /// For example, ButtonLeftIsEnabled reads false while BtnLeft is still enabled.
+        /// ButtonRightIsEnabled starts at true, as BtnRight does, so a first value of false runs
+        /// its callback. The others have no explicit default, so they start at false and Visible.
+        /// The callbacks run only on a change, so until a value is set a getter can disagree with
+        /// the inner button. For example, ButtonLeftIsEnabled reads false while BtnLeft is still
+        /// enabled.
         /// </summary>
         public static readonly DependencyProperty ButtonRightVisibilityProperty =
             DependencyProperty.Register("ButtonRightVisibility", typeof(Visibility), typeof(DuoButtonControl), new PropertyMetadata(OnRightVisibilityChanged));
 
         public static readonly DependencyProperty ButtonRightIsEnabledProperty =
-            DependencyProperty.Register("ButtonRightIsEnabled", typeof(bool), typeof(DuoButtonControl), new PropertyMetadata(OnRightButtonIsEnabledChanged));
+            DependencyProperty.Register("ButtonRightIsEnabled", typeof(bool), typeof(DuoButtonControl), new PropertyMetadata(true, OnRightButtonIsEnabledChanged));
 
         public static readonly DependencyProperty ButtonLeftVisibilityProperty =
             DependencyProperty.Register("ButtonLeftVisibility", typeof(Visibility), typeof(DuoButtonControl), new PropertyMetadata(OnLeftVisibilityChanged));
