@@ -158,18 +158,7 @@ namespace Tests
                 foreach (var step in new[] { new[] { "1.2.1", "2", "2" }, new[] { "1.2.0", "3", "2" } })
                 {
                     dds.WriteCatalogue(step[0], step[1]);
-                    var complete = new ManualResetEventSlim();
-                    EventHandler<SpeakerInfoXmlCompleteEventArgs> handler = (s, e) => complete.Set();
-                    SpeakerInfoManager.SpeakerInfoXmlComplete += handler;
-                    try
-                    {
-                        manager.CheckNewFirmwareXml();
-                        Assert.True(complete.Wait(15000), "catalogue not parsed");
-                    }
-                    finally
-                    {
-                        SpeakerInfoManager.SpeakerInfoXmlComplete -= handler;
-                    }
+                    CheckCatalogue(manager);
                     Assert.Equal(step[2], manager.PackageForProductColor("Zep", "Black").MetadataForKey("package_version"));
                     WaitUntil(() => File.ReadAllText(cached).Contains("<package_version>" + step[2] + "<"));
                 }
@@ -194,18 +183,7 @@ namespace Tests
                 Assert.Null(device.InfoPackage());
 
                 dds.WriteCatalogue("1.3", "2", "0x800000-0x9FFFFF");
-                var complete = new ManualResetEventSlim();
-                EventHandler<SpeakerInfoXmlCompleteEventArgs> handler = (s, e) => complete.Set();
-                SpeakerInfoManager.SpeakerInfoXmlComplete += handler;
-                try
-                {
-                    manager.CheckNewFirmwareXml();
-                    Assert.True(complete.Wait(15000), "catalogue not parsed");
-                }
-                finally
-                {
-                    SpeakerInfoManager.SpeakerInfoXmlComplete -= handler;
-                }
+                CheckCatalogue(manager);
                 Assert.Equal("White", device.InfoPackage().MetadataForKey("color"));
             }
         }
@@ -291,6 +269,23 @@ namespace Tests
                     package.SpeakerInfoDownloadComplete -= complete;
                     package.SpeakerInfoDownloadError -= error;
                 }
+            }
+        }
+
+        /// <summary>Has the manager check the served catalogue again and waits until it is parsed.</summary>
+        private static void CheckCatalogue(SpeakerInfoManager manager)
+        {
+            var complete = new ManualResetEventSlim();
+            EventHandler<SpeakerInfoXmlCompleteEventArgs> handler = (s, e) => complete.Set();
+            SpeakerInfoManager.SpeakerInfoXmlComplete += handler;
+            try
+            {
+                manager.CheckNewFirmwareXml();
+                Assert.True(complete.Wait(15000), "catalogue not parsed");
+            }
+            finally
+            {
+                SpeakerInfoManager.SpeakerInfoXmlComplete -= handler;
             }
         }
 

@@ -45,7 +45,7 @@ namespace EvviLio
         private List<string> _nameExistsList = new List<string>();
         private bool _updatingDetails;
         private bool _firmwareUpdating;
-        /// <summary>Counts region views loaded, so one that navigates while initialised is not shown over its successor.</summary>
+        /// <summary>Counts region views initialised (Initialize).</summary>
         private int _viewsLoaded;
 
         /// <summary>Closes the error box that is open, as if no button was chosen.</summary>
@@ -174,6 +174,17 @@ namespace EvviLio
         }
 
         /// <summary>
+        /// Runs a region view's InitializeView; false when the view loaded another one meanwhile,
+        /// which then stays shown.
+        /// </summary>
+        private bool Initialize(Action initialize)
+        {
+            int load = ++_viewsLoaded;
+            initialize();
+            return load == _viewsLoaded;
+        }
+
+        /// <summary>
         /// Shows a view in its region and empties the other regions (their views unload); any help
         /// card closes.
         /// </summary>
@@ -200,9 +211,7 @@ namespace EvviLio
                     _log.WarnFormat("LoadDeviceConfigViewItem:: no view for {0}", deviceConfigViewType);
                     return;
                 }
-                int load = ++_viewsLoaded;
-                view.InitializeView(_selectedDevice, this, stateData);
-                if (load != _viewsLoaded)
+                if (!Initialize(() => view.InitializeView(_selectedDevice, this, stateData)))
                 {
                     return;
                 }
@@ -221,9 +230,7 @@ namespace EvviLio
                     return;
                 }
                 SetFirmwareUpdating(true);
-                int load = ++_viewsLoaded;
-                view.InitializeView(_selectedDevice, this, stateData);
-                if (load != _viewsLoaded)
+                if (!Initialize(() => view.InitializeView(_selectedDevice, this, stateData)))
                 {
                     return;
                 }
@@ -245,9 +252,7 @@ namespace EvviLio
                     _log.WarnFormat("LoadRegisterDeviceViewItem:: no view for {0}", registerDeviceViewType);
                     return;
                 }
-                int load = ++_viewsLoaded;
-                view.InitializeView(_selectedDevice, this, stateData);
-                if (load != _viewsLoaded)
+                if (!Initialize(() => view.InitializeView(_selectedDevice, this, stateData)))
                 {
                     return;
                 }
