@@ -326,9 +326,9 @@ namespace Examples.Bootstrapper
 
         private void ClearOldCache()
         {
-            // This folder name differs from the one uninstall deletes under LocalApplicationData;
-            // both are used exactly as written.
-            var appData = string.Format(@"{0}\Bowers & Norbetix", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
+            // The program's catalogue cache (SpeakerInfoManager.CacheBase); the folder uninstall
+            // deletes under LocalApplicationData is a different one.
+            var appData = string.Format(@"{0}\Ixtemex & Norbetix", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
             var cacheFolder = string.Format(CultureInfo.InvariantCulture, @"{0}\{1}", appData, "si_cache");
             try
             {
