@@ -39,8 +39,9 @@ namespace EvviLio.ClassExtentions {
                 encoder.Frames.Add(BitmapFrame.Create(image as BitmapSource));
                 encoder.Save(ms);
                 ms.Flush();
-                // The returned Image is read from the stream while it is still open.
-                return Image.FromStream(ms);
+                // The returned Image is copied from the stream while it is still open.
+                using (Image streamImage = Image.FromStream(ms))
+                    return new Bitmap(streamImage);
             }
         }
     }
