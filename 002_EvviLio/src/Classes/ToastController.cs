@@ -17,11 +17,11 @@ namespace EvviLio.Classes
         static ToastController()
         {
             Toastable = OsVersion.Instance.AboveWin8;
-            string toastFilePath = @"ToastLibrary.dll";
+            string toastFilePath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"ToastLibrary.dll");
             if (Toastable)
             {
-                // LoadFrom resolves a relative path, so the DLL has to be found relative to the
-                // working directory; a missing file throws from the static constructor.
+                // LoadFrom is given a path under the application base directory, so the DLL is
+                // found regardless of the working directory; a missing file throws from the static constructor.
                 toastLibrary = Assembly.LoadFrom(toastFilePath);
                 Toast = toastLibrary.GetType("ToastLibrary.Toast");
                 // The shortcut attempt runs once, as part of type initialisation, before any toast
