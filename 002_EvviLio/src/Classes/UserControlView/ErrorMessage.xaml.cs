@@ -45,6 +45,7 @@ namespace EvviLio.Classes.UserControlView
                 newMessageBox.Owner = parentWindow;
             } catch {
                 MessageBox.Show(content, title);
+                newMessageBox = null;
                 return ErrorMessageButtons.None;
             }
             newMessageBox.TitleTxt.Text = title;
@@ -80,9 +81,12 @@ namespace EvviLio.Classes.UserControlView
             // Lets the setup code close the box from outside; each close path removes this handler
             // again.
             App.Instance.BWSetup.CloseErrorBox += CloseErrorBox;
+            returnData = ErrorMessageButtons.None;
 
             // Blocks until a close path has set returnData and closed the box.
             newMessageBox.ShowDialog();
+            App.Instance.BWSetup.CloseErrorBox -= CloseErrorBox;
+            parentWindow.Opacity = 1;
 
             // Clears the single-box guard so later calls can show a box.
             newMessageBox = null;
