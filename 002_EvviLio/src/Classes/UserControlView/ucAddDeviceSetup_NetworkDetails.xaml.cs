@@ -505,6 +505,7 @@ namespace EvviLio.Classes.UserControlView
         private void OnNetworksSelectionChanged()
         {
             currentSelectedNetwork = grdNetworks.SelectedItem as NetworkDetailsModel;
+            grdNetworksSelectedIndex = grdNetworks.SelectedIndex;
             passwordControls.Visibility = Visibility.Visible;
             if (currentSelectedNetwork != null)
             {
