@@ -61,10 +61,25 @@ namespace EvviLio.Classes.UserControlView
         public ucSpeakerDeviceViewItem()
         {
             InitializeComponent();
+            Loaded += ucSpeakerDeviceViewItem_Loaded;
+            Unloaded += ucSpeakerDeviceViewItem_Unloaded;
+        }
+
+        private void ucSpeakerDeviceViewItem_Loaded(object sender, RoutedEventArgs e)
+        {
+            DDS_Registration.Instance.PropertyChanged -= SpeakerDevice_PropertyChanged;
+            SpeakerInformationManager.SpeakerInfoManager.SpeakerInfoPackageAvailable -= SpeakerInfoPackageAvailable;
             // The same handler serves the registration singleton and the device, so its switch
             // lists property names from both sources.
             DDS_Registration.Instance.PropertyChanged += SpeakerDevice_PropertyChanged;
             SpeakerInformationManager.SpeakerInfoManager.SpeakerInfoPackageAvailable += SpeakerInfoPackageAvailable;
+            SetStatusButton();
+        }
+
+        private void ucSpeakerDeviceViewItem_Unloaded(object sender, RoutedEventArgs e)
+        {
+            DDS_Registration.Instance.PropertyChanged -= SpeakerDevice_PropertyChanged;
+            SpeakerInformationManager.SpeakerInfoManager.SpeakerInfoPackageAvailable -= SpeakerInfoPackageAvailable;
         }
 
         public void SetSpeakerDevice(ISpeakerDevice pDevice, IUIService uiService)
