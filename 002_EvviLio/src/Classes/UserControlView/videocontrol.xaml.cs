@@ -288,6 +288,8 @@ namespace EvviLio.Classes.UserControlView
                 if (!videoMediaElement.Position.ToString().Equals(_currentProgress))
                     return;
                 _log.Error("timeoutTimer_Elapsed:: Timeout has occured, ending");
+                _timeoutTimer.Stop();
+                btnClose_MouseLeftButtonUp(null, null);
                 App.Instance.BWSetup.LoadErrorMessageBox(MainResource.SET_027_01, MainResource.SET_039_01, MainResource.CTA_012);
             }));
         }
