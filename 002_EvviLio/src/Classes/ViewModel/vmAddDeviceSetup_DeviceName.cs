@@ -27,7 +27,7 @@ namespace EvviLio.Classes.ViewModel
         private string _name;
         private bool _showInvalidDeviceName;
         private bool _allowAnyCharacter;
-        private int _maxLength;
+        private int _maxLength = 30;
 
         public vmAddDeviceSetup_DeviceName()
         {
@@ -57,7 +57,7 @@ namespace EvviLio.Classes.ViewModel
         public string Name
         {
             get { return _name; }
-            // Until AllowAnyCharacter is set, _maxLength is 0, so any non-empty value is dropped.
+            // Until AllowAnyCharacter is set, _maxLength is 30, matching its default of false.
             set
             {
                 // Prevent more characters from being added if we're over the length limit
