@@ -283,7 +283,7 @@ namespace EvviLio.Classes.ViewModel
 
             foreach (var culture in _cultures)
             {
-                RegionInfo region = new RegionInfo(culture.LCID);
+                RegionInfo region = new RegionInfo(culture.Name);
                 
                 if (region.DisplayName.Contains('('))
                 {
@@ -314,7 +314,7 @@ namespace EvviLio.Classes.ViewModel
         /// </summary>
         private void GetRegion()
         {            
-            foreach (var regions in _cultures.Select(culture => new RegionInfo(culture.LCID)))
+            foreach (var regions in _cultures.Select(culture => new RegionInfo(culture.Name)))
             {
                 if (regions.DisplayName == Country)
                 {
