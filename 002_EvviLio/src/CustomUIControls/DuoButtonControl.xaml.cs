@@ -185,9 +185,8 @@ namespace EvviLio.CustomUIControls
             {
                 GrdButtons.IsHitTestVisible = false;
             }
-            // A handler must be attached to ButtonLeftClick; with none, this call throws
-            // NullReferenceException.
-            ButtonLeftClick(sender, e);
+            // With no handler attached to ButtonLeftClick, nothing is raised.
+            ButtonLeftClick?.Invoke(sender, e);
         }
 
         private void BtnRight_OnClick(object sender, RoutedEventArgs e)
@@ -196,7 +195,7 @@ namespace EvviLio.CustomUIControls
             {
                 GrdButtons.IsHitTestVisible = false;
             }
-            // Same rule as the left button: ButtonRightClick needs a subscriber.
+            // ButtonRightClick needs a subscriber.
             ButtonRightClick(sender, e);
         }
     }
