@@ -78,7 +78,8 @@ namespace EvviLio.CustomUIControls
                 return null;
 
             IPAddress ipAddressResult;
-            if (IPAddress.TryParse(txtIPAddress.Text.Trim(), out ipAddressResult))
+            string decimalText = string.Join(".", Array.ConvertAll(txtIPAddress.Text.Trim().Split('.'), octet => int.Parse(octet).ToString()));
+            if (IPAddress.TryParse(decimalText, out ipAddressResult))
                 return ipAddressResult;
 
             return null;
