@@ -98,6 +98,7 @@ namespace EvviLio.CustomUIControls
         private void SetText(string currentText)
         {
             lblControl.Inlines.Clear();
+            lblShadowControl.Inlines.Clear();
 
             // Only the first '[' and first ']' count; any later brackets stay as plain text.
             int start = currentText.IndexOf('[');
