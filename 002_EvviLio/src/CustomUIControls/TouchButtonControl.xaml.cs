@@ -30,12 +30,13 @@ namespace EvviLio.CustomUIControls
         }
 
         /// <summary>
-        /// A touch raises Clicked here, and the promoted mouse input can raise Click as well, so
-        /// subscribers may see two calls. Here handlers receive TouchEventArgs, while a click
+        /// A touch raises Clicked here and is marked handled, so no promoted mouse input raises
+        /// Click as well. Here handlers receive TouchEventArgs, while a click
         /// passes RoutedEventArgs.
         /// </summary>
         private void TouchButtonControl_OnTouchDown(object sender, TouchEventArgs e)
         {
+            e.Handled = true;
             if (Clicked != null)
             {
                 Clicked(sender, e);
