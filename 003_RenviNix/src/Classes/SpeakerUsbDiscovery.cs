@@ -375,7 +375,7 @@ namespace RenviNix.Classes
 
 				// Size must hold the size of the fixed header, not of the whole buffer, for
 				// SetupAPI to accept the struct.
-				deviceInterfaceDetailData.Size = 5;
+				deviceInterfaceDetailData.Size = IntPtr.Size == 8 ? 8 : 5;
 
                 if (NativeMethods.SetupDiGetDeviceInterfaceDetail(hInfoSet,
                     ref oInterface, ref deviceInterfaceDetailData, nRequiredSize, ref nRequiredSize, IntPtr.Zero))
@@ -393,8 +393,7 @@ namespace RenviNix.Classes
             {
                 if (_usbNotifications != null)
                 {
-                    _usbNotifications.UnregisterForNotifications();
-                    _usbNotifications = null;
+                    UnregisterForNotification();
                 }
 
                 if (_currentUsbDevice != null)
