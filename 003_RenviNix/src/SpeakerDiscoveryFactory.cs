@@ -25,6 +25,7 @@ namespace RenviNix
         SpeakerUsbDiscovery usbSpeakers = null;
         SpeakerPingDiscovery pingSpeakers = null;
         SpeakerFrontierDiscovery frontierSpeakers = null;
+        private readonly object _stopLock = new object();
         #endregion
 
         #region Initialisation
@@ -267,37 +268,40 @@ namespace RenviNix
         /// </summary>
         internal void StopScanningCallback(ISpeakerDiscovery speakerDiscovery)
         {
-            if (speakerDiscovery.GetType() == typeof(SpeakerUPnPDiscovery))
+            lock (_stopLock)
             {
-                upnpSpeakers = null;
-            }
+                if (speakerDiscovery.GetType() == typeof(SpeakerUPnPDiscovery))
+                {
+                    upnpSpeakers = null;
+                }
 
-            if (speakerDiscovery.GetType() == typeof(SpeakerWiFiDiscovery))
-            {
-                wifiSpeakers = null;
-            }
+                if (speakerDiscovery.GetType() == typeof(SpeakerWiFiDiscovery))
+                {
+                    wifiSpeakers = null;
+                }
 
-            if (speakerDiscovery.GetType() == typeof(SpeakerUsbDiscovery))
-            {
-                // USB discovery is the only one disposed here.
-                usbSpeakers.Dispose();
-                usbSpeakers = null;
-            }
+                if (speakerDiscovery.GetType() == typeof(SpeakerUsbDiscovery))
+                {
+                    // USB discovery is the only one disposed here.
+                    usbSpeakers.Dispose();
+                    usbSpeakers = null;
+                }
 
-            if (speakerDiscovery.GetType() == typeof(SpeakerPingDiscovery))
-            {
-                pingSpeakers = null;
-            }
+                if (speakerDiscovery.GetType() == typeof(SpeakerPingDiscovery))
+                {
+                    pingSpeakers = null;
+                }
 
-            if (speakerDiscovery.GetType() == typeof(SpeakerFrontierDiscovery))
-            {
-                frontierSpeakers = null;
-            }
+                if (speakerDiscovery.GetType() == typeof(SpeakerFrontierDiscovery))
+                {
+                    frontierSpeakers = null;
+                }
 
-            if (StoppedScanningCallBack != null && wifiSpeakers == null && upnpSpeakers == null && usbSpeakers == null && pingSpeakers == null && frontierSpeakers == null)
-            {
-                //Once all discoverers are stopped, invoke the callback
-                StoppedScanningCallBack(this);
+                if (StoppedScanningCallBack != null && wifiSpeakers == null && upnpSpeakers == null && usbSpeakers == null && pingSpeakers == null && frontierSpeakers == null)
+                {
+                    //Once all discoverers are stopped, invoke the callback
+                    StoppedScanningCallBack(this);
+                }
             }
         }
 
