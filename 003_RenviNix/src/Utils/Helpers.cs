@@ -51,8 +51,10 @@ namespace RenviNix.Utils
 
         static internal string EncodeEvaluator(Match match)
         {
-            // A space becomes "+", anything else becomes "%" plus its UTF-16 code in hex, e.g. '/'
-            // gives "%2F" and '€' (0x20AC) gives "%20AC".
+            // A space becomes "+", anything up to 0xFF becomes "%" plus its code in hex, e.g. '/'
+            // gives "%2F"; higher characters become their UTF-8 bytes, e.g. '€' gives "%E2%82%AC".
+            if (match.Value != " " && Convert.ToInt32(match.Value[0]) > 0xFF)
+                return "%" + BitConverter.ToString(Encoding.UTF8.GetBytes(match.Value)).Replace("-", "%");
             return match.Value == " " ? "+" : string.Format("%{0:X2}", Convert.ToInt32(match.Value[0]));
         }
 
@@ -150,10 +152,14 @@ namespace RenviNix.Utils
                         }
                         // F0 - F4
                         // F5-FF is not allowed
+                        else if ((charArray[i] == 'F') && (charArray[i + 1] >= '0') && (charArray[i + 1] <= '4'))
+                        {
+                            extraOctetCount = 3;
+                        }
                         else
                         {
-                            // Any lead nibble 8 to B or F without a pending continuation ends up
-                            // here.
+                            // Any lead nibble 8 to B, or a lead byte F5 to FF, without a pending
+                            // continuation ends up here.
                             return Encoding.GetEncoding("Windows-1252");
                         }
                     }
@@ -193,8 +199,7 @@ namespace RenviNix.Utils
         }
 
         /// <summary>
-        /// Null or empty input gives null. Only characters 32 to 252 plus tab, LF and CR are kept,
-        /// so characters from 253 up are dropped as well.
+        /// Null or empty input gives null. Only characters from 32 up plus tab, LF and CR are kept.
         /// </summary>
         public static string FixCorruptXml(string input)
         {
@@ -205,7 +210,7 @@ namespace RenviNix.Utils
 
             foreach (var c in input)
             {
-                if (c < 253 && c > 31 || c == '\t' || c == '\n' || c == '\r')
+                if (c > 31 || c == '\t' || c == '\n' || c == '\r')
                     builder.Append(c);
             }
 
