@@ -31,7 +31,7 @@ namespace RenviNix.Utils
             // Initialise headers
             mHeaders = new Dictionary<string, string>();
             mHeaders["Host"] = mUri.Host;
-            mHeaders["Connection"] = "keep-alive";
+            mHeaders["Connection"] = "close";
             mHeaders["User-Agent"] = "Zeppelin Setup";
         }
 
