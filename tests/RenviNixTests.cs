@@ -9,7 +9,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml;
 using RenviNix.Classes;
+using RenviNix.Utils;
 using RenviNix.Interfaces;
 using Servers;
 using Xunit;
@@ -65,6 +67,19 @@ namespace Tests
                 Stop(discovery);
                 Assert.Equal(new[] { "Cafe(NONE)", "Home(WPA2PSK AES)" }, networks);
             }
+        }
+
+        /// <summary>
+        /// The status XML is escaped for loading; an element with attributes and an empty element
+        /// keep their markup.
+        /// </summary>
+        [Fact]
+        public void StatusXmlKeepsElementsWithAttributesAndEmptyElements()
+        {
+            var status = new XmlDocument();
+            status.LoadXml(XMLParser.fixHTMLEntitiesInXML("<Status><Name lang=\"en\">Tom & Jerry</Name><Mute/></Status>"));
+            Assert.Equal("Tom & Jerry", status.SelectSingleNode("/Status/Name").InnerText);
+            Assert.NotNull(status.SelectSingleNode("/Status/Mute"));
         }
 
         /// <summary>

@@ -47,8 +47,14 @@ namespace RenviNix.Utils
 
             int length = endOfNode - 1;
 
-            // Everything between the first '<' and '>' is taken as the name, so "<a>" gives "a".
-            string nodeName = currentProcessingString.Substring(start, length);
+            // The name is the text after '<' up to the first whitespace or '/', so "<a x='1'>" gives "a".
+            string tagText = currentProcessingString.Substring(start, length);
+            string nodeName = tagText.TrimEnd('/').Split(new char[] { ' ', '\t', '\r', '\n' }, 2)[0];
+
+            if (tagText.EndsWith("/"))
+            {
+                return string.Format("{0}{1}{2}", prefixString, currentProcessingString.Substring(0, endOfNode + 1), fixHTMLEntitiesInXML(currentProcessingString.Substring(endOfNode + 1)));
+            }
 
             int endOfCurrentNode = -1;
 
@@ -75,13 +81,13 @@ namespace RenviNix.Utils
 
             int startOfCurrentProcessingString = 0;
             int currentProcessingStringLength = 0;
-            // The opening tag "<name>" is the name plus 2 characters; position is 0 because the
+            // The content starts right after the '>' of the opening tag; position is 0 because the
             // working string starts at '<'.
-            startOfCurrentProcessingString = position + nodeName.Length + 2;
+            startOfCurrentProcessingString = position + endOfNode + 1;
             currentProcessingStringLength = endOfCurrentNode - startOfCurrentProcessingString;
 
             // Element content is processed recursively, keeping nested tags.
-            currentProcessingString = string.Format("<{0}>{1}</{0}>", nodeName, fixHTMLEntitiesInXML(currentProcessingString.Substring(startOfCurrentProcessingString, currentProcessingStringLength)));
+            currentProcessingString = string.Format("<{0}>{1}</{2}>", tagText, fixHTMLEntitiesInXML(currentProcessingString.Substring(startOfCurrentProcessingString, currentProcessingStringLength)), nodeName);
 
             return string.Format("{0}{1}{2}", prefixString, currentProcessingString, postfixString);
         }
