@@ -272,6 +272,25 @@ namespace Tests
             }
         }
 
+        /// <summary>DDSFwXmlOverride holds the catalogue's whole URL, which is asked as it is.</summary>
+        [Fact]
+        public void CatalogueIsReadFromTheWholeUrlOfItsOverride()
+        {
+            using (var dds = new Dds())
+            {
+                dds.WriteCatalogue("1.2", "1");
+                AppSettings.Set("DDSFwXmlOverride", dds.Server.BaseAddress + DdsStandIn.CataloguePath);
+                try
+                {
+                    Assert.Equal("Black", dds.StartReady().PackageForMAC(BlackMac, "1.0.0", "").MetadataForKey("color"));
+                }
+                finally
+                {
+                    AppSettings.Set("DDSFwXmlOverride", null);
+                }
+            }
+        }
+
         /// <summary>Has the manager check the served catalogue again and waits until it is parsed.</summary>
         private static void CheckCatalogue(SpeakerInfoManager manager)
         {

@@ -343,7 +343,7 @@ namespace SpeakerInformationManager.Concretes
             }
             else
             {
-                url = string.Format(CultureInfo.InvariantCulture, "{0}{1}", url, input.PathAndQuery);
+                url = overrideSetting;
             }
 
             _log.InfoFormat("DDSBase::CreateServerURL:: URL for key [{0}][{1}] - {2}", overrideKey, overrideSetting != null ? "Overridden" : "Not Overridden", url);
