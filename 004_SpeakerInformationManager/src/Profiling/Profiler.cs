@@ -187,7 +187,7 @@ namespace SpeakerInformationManager.Profiling
 
         /// <summary>
         /// Sends every record not yet marked sent in a single GET; on success the file is deleted
-        /// so those records are not sent again.
+        /// once every record in it is marked sent, so those records are not sent again.
         /// </summary>
         internal void SendUpProfiling(IEnumerable<SpeakerInfoPackage> packages)
         {
@@ -199,6 +199,7 @@ namespace SpeakerInformationManager.Profiling
 
             var xmlDoc = new XmlDocument();
             var result = false;
+            var loadFailed = false;
             using (var reader = XmlReader.Create(_profilingXml))
             {
                 try
@@ -208,8 +209,12 @@ namespace SpeakerInformationManager.Profiling
                 catch
                 {
                     // A file that cannot be parsed is dropped, and xmlDoc is then left empty.
-                    File.Delete(_profilingXml);
+                    loadFailed = true;
                 }
+            }
+            if (loadFailed)
+            {
+                File.Delete(_profilingXml);
             }
 
             try
@@ -237,9 +242,13 @@ namespace SpeakerInformationManager.Profiling
                     try
                     {
                         // Saves the Sent flags before deleting; if the delete fails, the saved
-                        // file keeps those records from being sent again.
+                        // file keeps those records from being sent again. The file is kept while
+                        // any record is still unsent.
                         xmlDoc.Save(_profilingXml);
-                        File.Delete(_profilingXml);
+                        if (xmlDoc.SelectSingleNode("Profiles/*[Sent!='True']") == null)
+                        {
+                            File.Delete(_profilingXml);
+                        }
                         _log.Info("SendUpProfiling:: Speaker Profiling success file deleted");
                     }
                     catch
@@ -269,7 +278,7 @@ namespace SpeakerInformationManager.Profiling
                                     new List<SpeakerProfileModel>());
             }
 
-            foreach( XmlNode node in xmlDoc.SelectSingleNode("Profiles") )
+            foreach( XmlNode node in xmlDoc.SelectNodes("Profiles/node()") )
             {
                 if( !Convert.ToBoolean( node.SelectSingleNode(Sent).InnerText ) )
                 {
