@@ -291,6 +291,14 @@ namespace Tests
             }
         }
 
+        /// <summary>Firmware versions whose letter suffixes lie several letters apart are one step apart.</summary>
+        [Fact]
+        public void AFirmwareWithALaterLetterSuffixIsNewer()
+        {
+            Assert.Equal(1, SpeakerInfoPackage.CompareFirmwareVersion("2.0.0a", "2.0.0c"));
+            Assert.Equal(-1, SpeakerInfoPackage.CompareFirmwareVersion("2.0.0c", "2.0.0a"));
+        }
+
         /// <summary>Has the manager check the served catalogue again and waits until it is parsed.</summary>
         private static void CheckCatalogue(SpeakerInfoManager manager)
         {

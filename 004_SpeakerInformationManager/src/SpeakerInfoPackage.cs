@@ -318,9 +318,11 @@ namespace SpeakerInformationManager
             this._speakerMacRanges = (List<SpeakerMACRangesModel>)info.GetValue("SpeakerMACRanges", typeof(List<SpeakerMACRangesModel>));
             this._speakerSerialRanges = (List<SpeakerMACRangesModel>)info.GetValue("SpeakerSerialRanges", typeof(List<SpeakerMACRangesModel>));
 
-            // FirmwareMetaDataDictionaries and RequestFactory are not restored by this
-            // constructor.
+            // FirmwareMetaDataDictionaries and RequestFactory are rebuilt from the restored
+            // metadata and a default factory.
             this.Metadata = (Dictionary<string, object>)info.GetValue("MetaData", typeof(Dictionary<string, object>));
+            this.FirmwareMetaDataDictionaries = (Dictionary<string, string>[])this.Metadata[FirmwareArray];
+            this.RequestFactory = new HttpWebRequestFactory();
             this.IsAvailable = (bool)info.GetValue("IsAvailable", typeof(bool));
         }
 
@@ -1667,7 +1669,7 @@ namespace SpeakerInformationManager
                         // A segment with no leading digits sorts below one that has them. Two such
                         // segments are compared as text in reverse order, so the result keeps the
                         // same sign convention.
-                        difference = string.Compare(bPart, aPart, StringComparison.OrdinalIgnoreCase);
+                        difference = Math.Sign(string.Compare(bPart, aPart, StringComparison.OrdinalIgnoreCase));
                         break;
                     }
 
@@ -1699,7 +1701,7 @@ namespace SpeakerInformationManager
 
                     if (aPart.Any(char.IsLetter) && bPart.Any(char.IsLetter))
                     {
-                        difference = string.Compare(bPart, aPart, StringComparison.OrdinalIgnoreCase);
+                        difference = Math.Sign(string.Compare(bPart, aPart, StringComparison.OrdinalIgnoreCase));
                         break;
                     }
                 }
