@@ -136,7 +136,7 @@ namespace Rallerix.SupportReg
             }
             finally
             {
-                if(seried)
+                if(seried && Instance.Customer != null)
                 {
                     Instance.Customer.RegistrationCall = Instance.RegistrationCall;
                     foreach(DeviceRegistration spk in Instance.Customer.Speakers)
