@@ -28,6 +28,11 @@ namespace Tests
             public override string DeviceIdentifier { get { return _id; } }
             public override void Init() { }
             public void Cleanup() { }
+
+            public void ExpectLoss()
+            {
+                RaiseExpectLossOfInterfaces(DeviceIdentifier);
+            }
         }
 
         private class TestDiscoverer : IDeviceInterfaceDiscoverer
@@ -86,6 +91,35 @@ namespace Tests
 
             upnp.Lose(low, "00:11:22:33:44:55");
             Assert.Same(found[0], lost.Single());
+            Assert.Empty(manager.Devices);
+        }
+
+        /// <summary>
+        /// A device whose channel warns, here twice, that it is about to go is kept while it
+        /// resets; once it is back, its next loss is reported.
+        /// </summary>
+        [Fact]
+        public void ADeviceExpectedToResetIsKeptAndOnceBackItsNextLossIsReported()
+        {
+            const string Mac = "00:11:22:33:44:55";
+            IDeviceManager manager = ((IDeviceManagerFactory)new DeviceManagerFactory()).GetDeviceManager();
+            var upnp = new TestDiscoverer();
+            manager.AddDeviceInterfaceDiscoverer(upnp);
+            var lost = new List<IDevice>();
+            manager.DidLoseDevice += (s, e) => lost.Add(e.LostDevice);
+
+            var resetting = new TestInterface(Mac, DeviceInterface.MediumPriority);
+            upnp.Find(resetting, Mac);
+            resetting.ExpectLoss();
+            resetting.ExpectLoss();
+            upnp.Lose(resetting, Mac);
+            Assert.Empty(lost);
+            Assert.Single(manager.Devices);
+
+            var back = new TestInterface(Mac, DeviceInterface.MediumPriority);
+            upnp.Find(back, Mac);
+            upnp.Lose(back, Mac);
+            Assert.Single(lost);
             Assert.Empty(manager.Devices);
         }
 

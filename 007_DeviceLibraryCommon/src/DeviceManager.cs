@@ -233,9 +233,8 @@ namespace DeviceLibrary.Common
                 break;
             }
 
-            // No duplicate check, so repeated warnings add the same identifier several times while
-            // a single Remove clears only one.
-            if (devId != null) _resettingDevices.Add(devId);
+            // Each identifier is held at most once, so a single Remove clears it.
+            if (devId != null && !_resettingDevices.Contains(devId)) _resettingDevices.Add(devId);
         }
         #endregion
         private void CallDidDiscoverDevice(IDevice newDevice)
