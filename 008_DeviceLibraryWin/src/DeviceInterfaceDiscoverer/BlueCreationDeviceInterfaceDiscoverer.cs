@@ -440,8 +440,8 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
             
             if (!buff)
             {
-                // set the size manually cause of the discrepancies between a 32 bit and 64 bit os.
-                var oDetail = new NativeMethods.DeviceInterfaceDetailData { Size = Environment.Is64BitOperatingSystem ? 8 : 5 };
+                // set the size manually cause of the discrepancies between a 32 bit and 64 bit process.
+                var oDetail = new NativeMethods.DeviceInterfaceDetailData { Size = Environment.Is64BitProcess ? 8 : 5 };
                 
                 // get the actual buffer
                 buff = NativeMethods.SetupDiGetDeviceInterfaceDetail(hInfoSet, ref oInterface, ref oDetail, bufferSize, ref bufferSize, IntPtr.Zero);
