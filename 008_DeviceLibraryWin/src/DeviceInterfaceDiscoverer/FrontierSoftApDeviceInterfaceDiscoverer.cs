@@ -164,7 +164,18 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
             {
                 // An unchanged MAC means the same device after the address change, so no events
                 // are raised.
-                if (((IDeviceIdentifier)_frontierSoftApDeviceIdentifier).IsEqual(upnpInteraction.GetMacAddress() ) == true)
+                bool isSameDevice;
+                try
+                {
+                    isSameDevice = ((IDeviceIdentifier)_frontierSoftApDeviceIdentifier).IsEqual(upnpInteraction.GetMacAddress() ) == true;
+                }
+                catch
+                {
+                    _handlingNetworkChange = false;
+                    throw;
+                }
+
+                if (isSameDevice)
                 {
                     Logger.Info("Network was same as known network");
                     _handlingNetworkChange = false;
@@ -211,7 +222,17 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
 
                 lock (_syncLock)
                 {
-                    newInfoInterface.Init();
+                    try
+                    {
+                        newInfoInterface.Init();
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Info("Device initialisation failed: " + ex.Message);
+                        _handlingNetworkChange = false;
+                        _performingDeviceInit = false;
+                        return;
+                    }
                     var newInterfaces = new List<IDeviceInterface>
                     {
                         (IDeviceInterface)newInfoInterface
