@@ -329,12 +329,14 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
 
         private void ConfirmDeviceLost(IDeviceIdentifier deviceId)
         {
-            if (!_hidDeviceInterfaces.ContainsKey(deviceId))
+            List<IDeviceInterface> inters;
+            lock (_modifyLock)
             {
-                return;
+                if (!_hidDeviceInterfaces.TryGetValue(deviceId, out inters))
+                {
+                    return;
+                }
             }
-
-            var inters = _hidDeviceInterfaces[deviceId];
 
             if (inters != null)
             {
@@ -373,8 +375,8 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
         }
 
         /// <summary>
-        /// Enumerates the HID devices that are present and returns the first path whose vendor and
-        /// product ids match a supported device, upper-cased; it returns an empty path and false
+        /// Enumerates the HID devices that are present and returns the first path not already
+        /// registered whose vendor and product ids match a supported device, upper-cased; it returns an empty path and false
         /// when none match.
         /// </summary>
         private bool IsFoundDeviceCompatibleType(out string devicePath)
@@ -401,7 +403,8 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                         // The match is on the hardware ids in the interface path, and the product
                         // ids here correspond to the 0x0B and 0x0C values that ConfirmDeviceFound
                         // checks.
-                        if (path.ToUpperInvariant().Contains("VID_19B5&PID_000B") || path.ToUpperInvariant().Contains("VID_19B5&PID_000C"))
+                        if ((path.ToUpperInvariant().Contains("VID_19B5&PID_000B") || path.ToUpperInvariant().Contains("VID_19B5&PID_000C"))
+                            && !IsPathKnown(path))
                         {
                             found = true;
                             devicePath = path.ToUpperInvariant();
@@ -418,6 +421,15 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                 NativeMethods.SetupDiDestroyDeviceInfoList(hInfoSet);
             }
             return found;
+        }
+
+        private bool IsPathKnown(string path)
+        {
+            lock (_modifyLock)
+            {
+                return _hidDeviceInterfaces.Values.Any(list => list != null && list.Any(iface =>
+                    string.Equals(((IHidInterface)iface).DevicePath, path, StringComparison.OrdinalIgnoreCase)));
+            }
         }
 
         private bool IsLostDeviceKnown(IntPtr lParam, out IDeviceIdentifier deviceId)
@@ -489,7 +501,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
             {
                 var oDetail = new NativeMethods.DeviceInterfaceDetailData
                 {
-                    Size = Environment.Is64BitOperatingSystem ? 8 : 5
+                    Size = Environment.Is64BitProcess ? 8 : 5
                 };
 
                 if (NativeMethods.SetupDiGetDeviceInterfaceDetail(hInfoSet, ref oInterface, ref oDetail, 
