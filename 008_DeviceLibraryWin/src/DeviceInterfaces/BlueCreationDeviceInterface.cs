@@ -205,7 +205,7 @@ namespace DeviceLibrary.Win.DeviceInterfaces
             string newBattery = GetBatteryPercent();
 
             // Runs on a thread-pool thread. An unchanged reading raises no property change.
-            if (!string.IsNullOrEmpty(newBattery) && !_lastKnownBattery.Equals(newBattery))
+            if (!string.IsNullOrEmpty(newBattery) && !string.Equals(_lastKnownBattery, newBattery))
             {
                 _deviceDetails.Remove(BlueCreationCommand.GetBattCurrCharge);
                 _deviceDetails.Add(BlueCreationCommand.GetBattCurrCharge, newBattery);
