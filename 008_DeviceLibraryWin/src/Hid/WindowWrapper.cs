@@ -21,10 +21,16 @@ namespace DeviceLibrary.Win.Hid
         private IntPtr _handle;
         /// <summary>
         /// The delegate is kept in a field so the garbage collector does not collect it while
-        /// native code still holds its function pointer.
+        /// this instance can still receive messages.
         /// </summary>
         private WndProc _wndProcDelegate;
         private readonly List<Action<IntPtr, uint, IntPtr, IntPtr>> _windowCallbacks;
+        /// <summary>
+        /// The window procedure registered with the shared window class. It is static so it stays
+        /// alive for every window of that class and routes each message to its owning instance.
+        /// </summary>
+        private static readonly WndProc SharedWndProc = DispatchWndProc;
+        private static readonly Dictionary<IntPtr, WindowWrapper> Windows = new Dictionary<IntPtr, WindowWrapper>();
 
         #endregion
 
@@ -48,14 +54,14 @@ namespace DeviceLibrary.Win.Hid
         public WindowWrapper ()
         {
             _windowCallbacks = new List<Action<IntPtr, uint, IntPtr, IntPtr>>();
-            // This must be assigned before the function pointer is taken for the window class
-            // below.
+            // The window class below uses the shared static procedure, which forwards to this
+            // instance once its window handle is known.
             _wndProcDelegate = CustomWndProc;
 
             var window = new NativeMethods.WNDCLASS
                 {
                     lpszClassName = "MessageWindowName",
-                    lpfnWndProc = Marshal.GetFunctionPointerForDelegate(_wndProcDelegate)
+                    lpfnWndProc = Marshal.GetFunctionPointerForDelegate(SharedWndProc)
                 };
            
             
@@ -77,6 +83,25 @@ namespace DeviceLibrary.Win.Hid
                                                         IntPtr.Zero,
                                                         IntPtr.Zero,
                                                         IntPtr.Zero);
+                if (_handle != IntPtr.Zero)
+                {
+                    lock (Windows)
+                    {
+                        Windows[_handle] = this;
+                    }
+                }
+        }
+
+        private static IntPtr DispatchWndProc(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam)
+        {
+            WindowWrapper target;
+            lock (Windows)
+            {
+                Windows.TryGetValue(hWnd, out target);
+            }
+            return target != null
+                ? target.CustomWndProc(hWnd, msg, wParam, lParam)
+                : NativeMethods.DefWindowProcW(hWnd, msg, wParam, lParam);
         }
 
         /// <summary>
@@ -91,7 +116,7 @@ namespace DeviceLibrary.Win.Hid
         {
             // Every hook is called in the order it was added; the message then always goes on to
             // DefWindowProcW, so a hook cannot swallow it.
-            foreach (var callback in _windowCallbacks)
+            foreach (var callback in _windowCallbacks.ToArray())
             {
                 callback(hWnd, msg, wParam, lParam);
             }
@@ -145,6 +170,10 @@ namespace DeviceLibrary.Win.Hid
                 if (_handle != IntPtr.Zero)
                 {
                     NativeMethods.DestroyWindow(_handle);
+                    lock (Windows)
+                    {
+                        Windows.Remove(_handle);
+                    }
                     // Clearing the handle keeps IHwnd.Handle from returning a window that has
                     // already been destroyed.
                     _handle = IntPtr.Zero;
