@@ -63,7 +63,7 @@ namespace DeviceLibrary.Win.HidBlueCreation
         void IHidInteraction.SendFeatureReport(nint handle, byte reportId, byte report)
         {
             byte[] data = new byte[255];
-            Array.Resize(ref data, 2);
+            Array.Resize(ref data, 3);
             data[0] = reportId;
             data[1] = report;
             
@@ -131,6 +131,13 @@ namespace DeviceLibrary.Win.HidBlueCreation
             
             // Reading Result blocks until the listener ends; its exception is checked first so a
             // failure gives an empty string.
+            try
+            {
+                listener.Wait();
+            }
+            catch (AggregateException)
+            {
+            }
             var exception = listener.Exception;
             if (exception != null)
             {
