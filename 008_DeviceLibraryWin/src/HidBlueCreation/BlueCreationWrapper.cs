@@ -25,7 +25,7 @@ namespace DeviceLibrary.Win.HidBlueCreation
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl, SetLastError = true)]
 		private delegate int BcHidGetNumberOfFoundDevices();
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl, SetLastError = true)]
-		private delegate string BcHidGetDevice(int deviceNumber);
+		private delegate IntPtr BcHidGetDevice(int deviceNumber);
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl, SetLastError = true)]
 		private delegate IntPtr BcHidOpen(string devicePath);
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl, SetLastError = true)]
@@ -242,7 +242,7 @@ namespace DeviceLibrary.Win.HidBlueCreation
 			}
 
 			// A null native string is turned into empty so callers never see null.
-			return _bcHidGetDevice != null ? _bcHidGetDevice(deviceNumber) ?? string.Empty : string.Empty;
+			return _bcHidGetDevice != null ? Marshal.PtrToStringAnsi(_bcHidGetDevice(deviceNumber)) ?? string.Empty : string.Empty;
 		}
 
 		IntPtr IBlueCreationWrapper.Open(string devicePath)
