@@ -394,12 +394,12 @@ namespace DeviceLibrary.Win.UPnP
 			if (!string.IsNullOrEmpty(network.Identifier))
 			{
 				Logger.Info("Already have network identifier");
-				tasks.Add(TaskEx.Run(() => ProcessSetNode(WlanAp, network.Identifier)));
+				tasks.Add(TaskEx.Run(() => ProcessSetNode(WlanAp, Uri.EscapeDataString(network.Identifier))));
 			}
 			else
 			{
 				Logger.Info("Missing network identifier, performing manual network setup");
-				tasks.Add(TaskEx.Run(() => ProcessSetNode(WlanSetSsid, network.Ssid)));
+				tasks.Add(TaskEx.Run(() => ProcessSetNode(WlanSetSsid, Uri.EscapeDataString(network.Ssid ?? string.Empty))));
 				tasks.Add(TaskEx.Run(() => ProcessSetNode(WlanSetEncryption, Convert.ToInt32(network.WlanEncryption).ToString())));
 				tasks.Add(TaskEx.Run(() => ProcessSetNode(WlanSetAuthorization, Convert.ToInt32(network.WlanAuthorization).ToString())));
 			}
@@ -417,6 +417,11 @@ namespace DeviceLibrary.Win.UPnP
 				}
 			}
 			TaskEx.WhenAll(tasks).Wait();
+			if (tasks.OfType<Task<bool>>().Any(t => !t.Result))
+			{
+				Logger.Warn("One or more network settings were not accepted by the device");
+				return false;
+			}
 			return ProcessSetNode(Commit, "1");
 		}
 
@@ -751,8 +756,10 @@ namespace DeviceLibrary.Win.UPnP
 			}
 
 			//Go get the data from the xml
-			var doc = XDocument.Load(XmlReader.Create(new StringReader(input), new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }));
-			var networkList = doc.Descendants("item").Select(network => new NetworkModel
+			try
+			{
+				var doc = XDocument.Load(XmlReader.Create(new StringReader(input), new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }));
+				var networkList = doc.Descendants("item").Select(network => new NetworkModel
 				{
 					Identifier = network.Attribute("key").Value,
 					Privacy = network.Descendants()
@@ -765,7 +772,20 @@ namespace DeviceLibrary.Win.UPnP
 												.First(node => node.Attributes().Any(nodeAtt => nodeAtt.Value == "wpscapability"))
 												.Value
 				});
-			networks = networkList.ToList();
+				networks = networkList.ToList();
+			}
+			catch (XmlException xEx)
+			{
+				Logger.ErrorFormat("Error parsing the xml - {0} ex - {1}", input, xEx);
+				networks = new List<NetworkModel>();
+				return Tuple.Create(false, false);
+			}
+			catch (InvalidOperationException ioEx)
+			{
+				Logger.ErrorFormat("Error parsing the xml - {0} ex - {1}", input, ioEx);
+				networks = new List<NetworkModel>();
+				return Tuple.Create(false, false);
+			}
 			return Tuple.Create(fsapiResult == SuccessFlag, input.Contains("listend"));
 		}
 
@@ -800,8 +820,10 @@ namespace DeviceLibrary.Win.UPnP
 			}
 
 			//Go get the data from the xml
-			var doc = XDocument.Load(XmlReader.Create(new StringReader(input), new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }));
-			var pairedList = doc.Descendants("item").Select(pairedDevice => new BluetoothModel
+			try
+			{
+				var doc = XDocument.Load(XmlReader.Create(new StringReader(input), new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }));
+				var pairedList = doc.Descendants("item").Select(pairedDevice => new BluetoothModel
 			{
 				BluetoothDeviceName = pairedDevice.Descendants()
 					.First(node => node.Attributes().Any(nodeAtt => nodeAtt.Value == "bluetoothdevicename"))
@@ -810,7 +832,20 @@ namespace DeviceLibrary.Win.UPnP
 					.First(node => node.Attributes().Any(nodeAtt => nodeAtt.Value == "bluetoothmacaddress"))
 					.Value
 			});
-			paired = pairedList.ToList();
+				paired = pairedList.ToList();
+			}
+			catch (XmlException xEx)
+			{
+				Logger.ErrorFormat("Error parsing the xml - {0} ex - {1}", input, xEx);
+				paired = new List<BluetoothModel>();
+				return Tuple.Create(false, false);
+			}
+			catch (InvalidOperationException ioEx)
+			{
+				Logger.ErrorFormat("Error parsing the xml - {0} ex - {1}", input, ioEx);
+				paired = new List<BluetoothModel>();
+				return Tuple.Create(false, false);
+			}
 			return Tuple.Create(fsapiResult == SuccessFlag, input.Contains("listend"));
 		}
 
