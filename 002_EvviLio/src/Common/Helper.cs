@@ -163,8 +163,8 @@ namespace EvviLio.Common {
 
             // Steps through the high digit of each byte and checks that it follows the UTF-8
             // shape: a lead byte C2 to DF needs one continuation byte, a lead byte starting with E
-            // needs two, and each continuation must start with 8, 9, A or B. Only uppercase hex is
-            // recognised.
+            // needs two, one from F0 to F4 needs three, and each continuation must start with 8, 9,
+            // A or B. Only uppercase hex is recognised.
             var charArray = value.ToCharArray();
             var toLeaveTheH = 0;
             for (int i = 0, len = value.Length; i < len; i += 2) {
@@ -186,8 +186,12 @@ namespace EvviLio.Common {
                         toLeaveTheH = 2;
                         continue;
                     } 
-                    // Any other high digit, such as F, or a broken sequence makes the whole string
-                    // count as Windows-1252.
+                    if (charArray[i] == 'F' && charArray[i+1] >= '0' && charArray[i+1] <= '4') {
+                        toLeaveTheH = 3;
+                        continue;
+                    }
+                    // Any other high digit, such as a lead byte F5 to FF, or a broken sequence
+                    // makes the whole string count as Windows-1252.
                     return Encoding.GetEncoding("Windows-1252");
                 }
             }
