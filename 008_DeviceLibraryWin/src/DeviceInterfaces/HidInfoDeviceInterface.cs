@@ -117,8 +117,8 @@ namespace DeviceLibrary.Win.DeviceInterfaces
 
             var currentBattery = PerformHidCommand(BatteryLevel);
             // A reading that matches the last one, or an empty reply, leaves the stored value and
-            // raises no change. If Init stored a null reading, Equals here throws on every tick.
-            if (_lastKnownBattery.Equals(currentBattery) || string.IsNullOrEmpty(currentBattery))
+            // raises no change. A null reading stored by Init compares as different.
+            if (string.Equals(_lastKnownBattery, currentBattery) || string.IsNullOrEmpty(currentBattery))
             {
                 return;
             }
