@@ -33,17 +33,17 @@ namespace EvviLio.Classes
         {
             if (!Toastable)
                 return;
-            object drinkObject;
-            MethodInfo method = LoadMethod("ShowToastNotification", out drinkObject);
-            method.Invoke(drinkObject, null);
+            object toastObject;
+            MethodInfo method = LoadMethod("ShowToastNotification", out toastObject);
+            method.Invoke(toastObject, null);
         }
         private static void TryCreateShortcut()
         {
             if (!Toastable)
                 return;
-            object drinkObject;
-            MethodInfo method = LoadMethod("TryCreateShortcut", out drinkObject);
-            method.Invoke(drinkObject, null);
+            object toastObject;
+            MethodInfo method = LoadMethod("TryCreateShortcut", out toastObject);
+            method.Invoke(toastObject, null);
         }
 
         /// <summary>
@@ -57,8 +57,8 @@ namespace EvviLio.Classes
 
         private static void GetTypes()
         {
-            Assembly zzz = Assembly.LoadFrom(@"ToastLibrary.dll");
-            foreach (Type m in zzz.GetTypes())
+            Assembly toastAssembly = Assembly.LoadFrom(@"ToastLibrary.dll");
+            foreach (Type m in toastAssembly.GetTypes())
             {
                 Console.WriteLine(m.FullName);
             }

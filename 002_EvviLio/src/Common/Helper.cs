@@ -166,11 +166,11 @@ namespace EvviLio.Common {
             // needs two, one from F0 to F4 needs three, and each continuation must start with 8, 9,
             // A or B. Only uppercase hex is recognised.
             var charArray = value.ToCharArray();
-            var toLeaveTheH = 0;
+            var extraOctetCount = 0;
             for (int i = 0, len = value.Length; i < len; i += 2) {
-                if (toLeaveTheH > 0) {
+                if (extraOctetCount > 0) {
                     if (charArray[i] == '8' || charArray[i] == '9' || charArray[i] == 'A' || charArray[i] == 'B') {
-                        toLeaveTheH--;
+                        extraOctetCount--;
                         continue;
                     } 
                     return Encoding.GetEncoding("Windows-1252");
@@ -179,15 +179,15 @@ namespace EvviLio.Common {
                 if (charArray[i] < '0' || charArray[i] > '7') {
                     // Lead bytes C0 and C1 are excluded, so they fall through to Windows-1252.
                     if (charArray[i] == 'C' && (charArray[i+1] != '0' && charArray[i+1] != '1') || charArray[i] == 'D') {
-                        toLeaveTheH = 1;
+                        extraOctetCount = 1;
                         continue;
                     }
                     if (charArray[i] == 'E') {
-                        toLeaveTheH = 2;
+                        extraOctetCount = 2;
                         continue;
                     } 
                     if (charArray[i] == 'F' && charArray[i+1] >= '0' && charArray[i+1] <= '4') {
-                        toLeaveTheH = 3;
+                        extraOctetCount = 3;
                         continue;
                     }
                     // Any other high digit, such as a lead byte F5 to FF, or a broken sequence

@@ -108,25 +108,25 @@ namespace EvviLio.CustomUIControls
             // text.
             if (start < 0 || end < 0 || end < start)
             {
-                Run shaddowRun = new Run();
                 Run normalRun = new Run();
+                Run shadowRun = new Run();
 
-                shaddowRun.Text = currentText;
                 normalRun.Text = currentText;
+                shadowRun.Text = currentText;
 
-                lblControl.Inlines.Add(shaddowRun);
-                lblShadowControl.Inlines.Add(normalRun);
+                lblControl.Inlines.Add(normalRun);
+                lblShadowControl.Inlines.Add(shadowRun);
             }
             else
             {
-                Run shadowRun1 = new Run();
                 Run run1 = new Run();
+                Run shadowRun1 = new Run();
 
-                shadowRun1.Text = currentText.Substring(0, start);
-                run1.Text = shadowRun1.Text;
+                run1.Text = currentText.Substring(0, start);
+                shadowRun1.Text = run1.Text;
 
-                lblShadowControl.Inlines.Add(run1);
-                lblControl.Inlines.Add(shadowRun1);
+                lblShadowControl.Inlines.Add(shadowRun1);
+                lblControl.Inlines.Add(run1);
 
                 start++;
 
