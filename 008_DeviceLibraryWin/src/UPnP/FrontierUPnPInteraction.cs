@@ -774,15 +774,9 @@ namespace DeviceLibrary.Win.UPnP
 				});
 				networks = networkList.ToList();
 			}
-			catch (XmlException xEx)
+			catch (Exception ex) when (ex is XmlException || ex is InvalidOperationException)
 			{
-				Logger.ErrorFormat("Error parsing the xml - {0} ex - {1}", input, xEx);
-				networks = new List<NetworkModel>();
-				return Tuple.Create(false, false);
-			}
-			catch (InvalidOperationException ioEx)
-			{
-				Logger.ErrorFormat("Error parsing the xml - {0} ex - {1}", input, ioEx);
+				Logger.ErrorFormat("Error parsing the xml - {0} ex - {1}", input, ex);
 				networks = new List<NetworkModel>();
 				return Tuple.Create(false, false);
 			}
@@ -834,15 +828,9 @@ namespace DeviceLibrary.Win.UPnP
 			});
 				paired = pairedList.ToList();
 			}
-			catch (XmlException xEx)
+			catch (Exception ex) when (ex is XmlException || ex is InvalidOperationException)
 			{
-				Logger.ErrorFormat("Error parsing the xml - {0} ex - {1}", input, xEx);
-				paired = new List<BluetoothModel>();
-				return Tuple.Create(false, false);
-			}
-			catch (InvalidOperationException ioEx)
-			{
-				Logger.ErrorFormat("Error parsing the xml - {0} ex - {1}", input, ioEx);
+				Logger.ErrorFormat("Error parsing the xml - {0} ex - {1}", input, ex);
 				paired = new List<BluetoothModel>();
 				return Tuple.Create(false, false);
 			}
