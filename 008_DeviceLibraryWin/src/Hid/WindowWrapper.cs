@@ -19,11 +19,6 @@ namespace DeviceLibrary.Win.Hid
 
         private bool _disposed;
         private IntPtr _handle;
-        /// <summary>
-        /// The delegate is kept in a field so the garbage collector does not collect it while
-        /// this instance can still receive messages.
-        /// </summary>
-        private WndProc _wndProcDelegate;
         private readonly List<Action<IntPtr, uint, IntPtr, IntPtr>> _windowCallbacks;
         /// <summary>
         /// The window procedure registered with the shared window class. It is static so it stays
@@ -56,8 +51,6 @@ namespace DeviceLibrary.Win.Hid
             _windowCallbacks = new List<Action<IntPtr, uint, IntPtr, IntPtr>>();
             // The window class below uses the shared static procedure, which forwards to this
             // instance once its window handle is known.
-            _wndProcDelegate = CustomWndProc;
-
             var window = new NativeMethods.WNDCLASS
                 {
                     lpszClassName = "MessageWindowName",
