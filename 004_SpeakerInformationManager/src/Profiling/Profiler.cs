@@ -248,8 +248,8 @@ namespace SpeakerInformationManager.Profiling
                         if (xmlDoc.SelectSingleNode("Profiles/*[Sent!='True']") == null)
                         {
                             File.Delete(_profilingXml);
+                            _log.Info("SendUpProfiling:: Speaker Profiling success file deleted");
                         }
-                        _log.Info("SendUpProfiling:: Speaker Profiling success file deleted");
                     }
                     catch
                     {
