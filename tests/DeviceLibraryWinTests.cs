@@ -18,7 +18,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The UPnP speaker job of DeviceLibrary.Win: the discoverer, built by the library's own kernel,
+    /// UPnP speaker discovery in DeviceLibrary.Win: the discoverer, built by the library's own kernel,
     /// is told of a speaker by the (fake) UPnP finder and reaches the fsapi speaker stand-in over HTTP.
     /// </summary>
     public class DeviceLibraryWinTests : IDisposable
