@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using DeviceLibrary.Common;
 using DeviceLibrary.Core;
 using DeviceLibrary.Core.CustomEventArgs;
 using DeviceLibrary.Core.DeviceInterfaces;
@@ -12,6 +13,7 @@ using DeviceLibrary.Win.DeviceInterfaceDiscoverer;
 using Interop.UPNPlib;
 using Ninject;
 using Ninject.Parameters;
+using RenviNix.Classes;
 using Servers;
 using Xunit;
 
@@ -158,6 +160,33 @@ namespace Tests
             setup.JoinNetwork(home, joins.Add);
             Assert.True(joins.TryTake(out joined, Wait));
             Assert.True(joined);
+            Assert.Equal("Home", server.ConnectedSsid);
+        }
+
+        /// <summary>
+        /// The speaker layer, given the device the library's manager builds, joins the scanned
+        /// network that the setup page names, not an earlier one whose name holds it.
+        /// </summary>
+        [Fact]
+        public void SpeakerSetDetailsJoinsTheNetworkNamedNotOneWhoseNameContainsIt()
+        {
+            var server = Start(new FsapiSpeakerServer("Kitchen", Uuid, Mac, "192.168.1.20", "Office"));
+            server.AddNetwork("MyHome", "other phrase");
+            server.AddNetwork("Home", "pass-phrase 1");
+            var finder = new Finder();
+            IDeviceManager manager = ((IDeviceManagerFactory)new DeviceManagerFactory()).GetDeviceManager();
+            var devices = new BlockingCollection<IDevice>();
+            manager.DidDiscoverDevice += (s, e) => devices.Add(e.NewDevice);
+            manager.AddDeviceInterfaceDiscoverer(Discoverer(finder, new BlockingCollection<InterfaceFoundEventArgs>()));
+            finder.Callback.DeviceAdded(Finder.Find, new Speaker(server));
+            IDevice device;
+            Assert.True(devices.TryTake(out device, Wait), "no speaker was discovered");
+
+            var results = new BlockingCollection<Dictionary<string, object>>();
+            new SpeakerFrontierDevice(device, null).SetDetails(new Dictionary<string, object> { { "WIFI_SSID", "Home(UNKNOWN)" }, { "WIFI_PASS", "pass-phrase 1" } }, (details, speaker) => results.Add(details));
+            Dictionary<string, object> result;
+            Assert.True(results.TryTake(out result, Wait));
+            Assert.Equal("SUCCESS", result["Updated_Wifi"]);
             Assert.Equal("Home", server.ConnectedSsid);
         }
 

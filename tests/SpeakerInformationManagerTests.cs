@@ -56,7 +56,7 @@ namespace Tests
                     FirmwareChecksum = BitConverter.ToString(md5.ComputeHash(File.ReadAllBytes(firmware))).Replace("-", "").ToLowerInvariant();
             }
 
-            public void WriteCatalogue(string version, string packageVersion, string whiteRange = "0x800000-0x8FFFFF")
+            public void WriteCatalogue(string version, string packageVersion, string whiteRange = "0x800000-0x8FFFFF", string otherProducts = "")
             {
                 File.WriteAllText(Path.Combine(Served, DdsStandIn.CatalogueFile), string.Format(
 @"<?xml version=""1.0"" encoding=""utf-8""?>
@@ -70,8 +70,8 @@ namespace Tests
     <images><image platform=""mobile"">{2}/img/none.zip</image><image platform=""desktop"">{2}/img/Zep.zip</image></images>
     <mac_ranges><mac_range color=""Black"">0x000000-0x7FFFFF</mac_range><mac_range color=""White"">{4}</mac_range></mac_ranges>
     <firmware_dl firmware=""2.0.0"" checksum=""{3}"" update_type=""OTA""><url>{2}/fw/Zep_2.0.0.zip</url></firmware_dl>
-  </Zep>
-</firmwares>", version, packageVersion, Server.BaseAddress, FirmwareChecksum, whiteRange));
+  </Zep>{5}
+</firmwares>", version, packageVersion, Server.BaseAddress, FirmwareChecksum, whiteRange, otherProducts));
             }
 
             /// <summary>Starts the manager as the program does, and waits until the Black package has its images.</summary>
@@ -126,9 +126,13 @@ namespace Tests
         {
             using (var dds = new Dds())
             {
-                dds.WriteCatalogue("1.2", "1");
+                // Another product whose offered firmware is the Zep speakers' older one.
+                var none = dds.Server.BaseAddress + "/img/none.zip";
+                dds.WriteCatalogue("1.2", "1", otherProducts: "<Ayr><package_version>1</package_version><image_version>1</image_version><images><image platform=\"desktop\">" + none +
+                    "</image></images><mac_ranges><mac_range color=\"Black\">0xA00000-0xAFFFFF</mac_range></mac_ranges><firmware_dl firmware=\"1.0.0\"><url>" + none + "</url></firmware_dl></Ayr>");
                 var announced = new List<SpeakerInfoPackage>();
                 var manager = dds.StartReady(announced);
+                WaitUntil(() => manager.PackageForProductColor("Ayr", "Black") != null);
 
                 var black = manager.PackageForMAC(BlackMac, "1.0.0", "");
                 Assert.Equal("Zep", black.MetadataForKey("ProductCode"));
@@ -162,6 +166,12 @@ namespace Tests
                     Assert.Equal(step[2], manager.PackageForProductColor("Zep", "Black").MetadataForKey("package_version"));
                     WaitUntil(() => File.ReadAllText(cached).Contains("<package_version>" + step[2] + "<"));
                 }
+
+                // A cached catalogue left partial, as by a first download cut short, gives way to the download.
+                File.WriteAllText(cached, "<?xml version=\"1.0\"?><firmwares><version>1.2");
+                CheckCatalogue(manager);
+                Assert.Equal("3", manager.PackageForProductColor("Zep", "Black").MetadataForKey("package_version"));
+                WaitUntil(() => File.ReadAllText(cached).Contains("<package_version>3<"));
             }
         }
 

@@ -162,11 +162,12 @@ namespace SpeakerInformationManager
 
         private void Synchronize(object nullObject)
         {
-            // The lock is taken on the singleton itself, so serialization never overlaps with
-            // other code that locks _instance.
-            lock (_instance)
+            // The lock is taken on the manager itself, so serialization never overlaps with a
+            // catalogue parse, which locks it too. A Reset before this runs leaves Instance null,
+            // so the manager that queued the work is the one written.
+            lock (this)
             {
-                Serializer.Serialize(_speakerInformationSerializeFile, Instance);
+                Serializer.Serialize(_speakerInformationSerializeFile, this);
                 _log.Info("SpeakerInfoManager::Synchronize:: Serialization Complete");
             }
         }
@@ -295,8 +296,8 @@ namespace SpeakerInformationManager
             lock (_packagesLock)
             {
                 // The first package that matches the MAC and serial wins. If its firmware differs,
-                // the first other package whose firmware matches takes its place, even when it
-                // belongs to another product. If none matches, the MAC match is returned.
+                // the first other package for the same MAC and serial whose firmware matches takes
+                // its place. If none matches, the MAC match is returned.
                 foreach (var pack in _packages.Where(c => c.MatchesMAC(mac, serial)))
                 {
                     package = pack;
@@ -307,7 +308,7 @@ namespace SpeakerInformationManager
                         _log.DebugFormat("Firmware for - {0} - DON'T MATCH", PackageDetails(package));
                         foreach (var newPack in _packages)
                         {
-                            if (newPack != pack && newPack.MatchesFirmware(firmware))
+                            if (newPack != pack && newPack.MatchesMAC(mac, serial) && newPack.MatchesFirmware(firmware))
                             {
                                 package = newPack;
                                 _log.DebugFormat("Found package updated to - {0}", PackageDetails(package));
@@ -530,7 +531,15 @@ namespace SpeakerInformationManager
 
             var retVal = true;
 
-            doc1.Load(_firmwareXmlCache);
+            try
+            {
+                doc1.Load(_firmwareXmlCache);
+            }
+            catch (XmlException)
+            {
+                // A cached file left partial, as by a first download cut short, counts as older.
+                return true;
+            }
             try
             {
                 doc2.Load(pPath);
@@ -686,7 +695,12 @@ namespace SpeakerInformationManager
                     return false;
                 }
 
-                CreateSpeakerPackages(speakerNodes);
+                // One parse at a time: a caller's parse and the queued one would otherwise change
+                // the package list under each other's loops.
+                lock (this)
+                {
+                    CreateSpeakerPackages(speakerNodes);
+                }
 
                 CallSpeakerInfoXmlComplete(this);
                 retVal = true;
@@ -747,8 +761,8 @@ namespace SpeakerInformationManager
                     foreach (var speakerInfoPackage in _packages)
                     {
                         // A package with the same package version, product, colour and image
-                        // version that is still available is reused and announced again, not
-                        // rebuilt.
+                        // version that has all its images on disk is reused and announced again,
+                        // not rebuilt.
                         if (speakerInfoPackage.MetadataForKey("package_version") == speakerNode.SelectSingleNode("package_version").InnerText &&
                         speakerInfoPackage.MetadataForKey("ProductCode") == speakerNode.Name &&
                         speakerInfoPackage.MetadataForKey("color") == colorNode.Attributes["color"].Value &&

@@ -680,16 +680,9 @@ namespace SpeakerInformationManager
                     break;
                 }
 
-                // Even with every image on disk, the result is true only if the package was
-                // already marked available.
-                if (this.IsAvailable)
-                {
-                    allSpeakerImagesCached = true;
-                }
-                else
-                {
-                    _log.InfoFormat("SpeakerInfoPackage::CheckAvailability:: IsAvailable == FALSE for {0}", productCode);
-                }
+                // Every image is on disk, whether or not the package is marked available yet, so
+                // CheckPackageState can mark it.
+                allSpeakerImagesCached = true;
             }
 
             return allSpeakerImagesCached;

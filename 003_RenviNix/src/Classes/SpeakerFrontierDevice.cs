@@ -313,7 +313,7 @@ namespace RenviNix.Classes
 
                 //find the network
                 NetworkModel netModel =
-                    networks.FirstOrDefault(model => model.Ssid.IndexOf(wifiName, StringComparison.OrdinalIgnoreCase) >= 0);
+                    networks.FirstOrDefault(model => string.Equals(model.Ssid, wifiName, StringComparison.OrdinalIgnoreCase));
 
                 //if there is no match then create the custom network model
                 if (netModel == null)
@@ -417,10 +417,9 @@ namespace RenviNix.Classes
                     netModel.WlanAuthorization = (WlanAuthorizationType)(-1);
                 }
 
-                // Any tag containing "Psk" or "Wep" maps to Psk encryption here, before AES and
-                // TKIP are checked.
-                if (encryptionOptions.IndexOf("Psk", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    encryptionOptions.IndexOf("Wep", StringComparison.OrdinalIgnoreCase) >= 0)
+                // A WEP tag maps to Psk encryption; a WPA or WPA2 personal tag ("WPA2PSK AES")
+                // takes the AES or TKIP that it names.
+                if (encryptionOptions.IndexOf("Wep", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     netModel.WlanEncryption = WlanEncryptionType.Psk;
                 }

@@ -212,7 +212,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
         }
 
         /// <summary>
-        /// Unlike DeviceAdded, this reads and changes the map without taking _syncLock.
+        /// Like DeviceAdded, this reads and changes the map under _syncLock.
         /// </summary>
         void IUPnPDeviceFinderCallback.DeviceRemoved(int findData, string uuid)
         {
@@ -224,29 +224,32 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
             Logger.InfoFormat("Compatible UPnP device lost - [{0}]", uuid);
 
             IDeviceIdentifier knownDevice;
-            // Matching is on the interfaces' DeviceIdentifier value, not on the key, so the UDN
-            // must be "uuid:" followed by exactly that value.
-            if (IsKnownDevice(uuid, out knownDevice))
+            lock (_syncLock)
             {
-                var destroyList = _uPnPDeviceInterfaces[knownDevice];
-                if (destroyList != null)
+                // Matching is on the interfaces' DeviceIdentifier value, not on the key, so the UDN
+                // must be "uuid:" followed by exactly that value.
+                if (IsKnownDevice(uuid, out knownDevice))
                 {
-                    var returnedList = new List<IDeviceInterface>();
-                    foreach (var inter in destroyList)
+                    var destroyList = _uPnPDeviceInterfaces[knownDevice];
+                    if (destroyList != null)
                     {
-                        inter.Cleanup();
-                        returnedList.Add(inter);
-                        // Removing the key inside the loop is safe because iteration runs over the
-                        // list value, not the dictionary.
-                        _uPnPDeviceInterfaces.Remove(knownDevice);
+                        var returnedList = new List<IDeviceInterface>();
+                        foreach (var inter in destroyList)
+                        {
+                            inter.Cleanup();
+                            returnedList.Add(inter);
+                            // Removing the key inside the loop is safe because iteration runs over the
+                            // list value, not the dictionary.
+                            _uPnPDeviceInterfaces.Remove(knownDevice);
+                        }
+                        // Subscribers receive the interfaces after Cleanup has already run on them.
+                        CallDidLoseDeviceInterface(returnedList, knownDevice);
                     }
-                    // Subscribers receive the interfaces after Cleanup has already run on them.
-                    CallDidLoseDeviceInterface(returnedList, knownDevice);
                 }
-            }
-            else
-            {
-                Logger.Info("Lost device was not known");
+                else
+                {
+                    Logger.Info("Lost device was not known");
+                }
             }
         }
 
@@ -279,24 +282,29 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
 
             var tasks = new List<Task>();
 
-            foreach (var deviceIdentifier in _uPnPDeviceInterfaces.Keys)
+            // Taken while the keys are read, so an addition or removal cannot change the map
+            // under the loop.
+            lock (_syncLock)
             {
-                string uuid;
-                if (deviceIdentifier.DeviceIdentifierData.TryGetValue("uuid", out uuid))
+                foreach (var deviceIdentifier in _uPnPDeviceInterfaces.Keys)
                 {
-                    var task = TaskEx.Run(() =>
-                                                         {
-                                                             // FindByUDN needs the "uuid:" prefix; a stored value
-                                                             // "abc" is looked up as "uuid:abc".
-                                                             var device = _deviceFinder.FindByUDN(string.Format("uuid:{0}", uuid));
-                                                             if (device == null)
+                    string uuid;
+                    if (deviceIdentifier.DeviceIdentifierData.TryGetValue("uuid", out uuid))
+                    {
+                        var task = TaskEx.Run(() =>
                                                              {
-                                                                 Logger.InfoFormat("Could not find [{0}], calling remove", uuid);
+                                                                 // FindByUDN needs the "uuid:" prefix; a stored value
+                                                                 // "abc" is looked up as "uuid:abc".
+                                                                 var device = _deviceFinder.FindByUDN(string.Format("uuid:{0}", uuid));
+                                                                 if (device == null)
+                                                                 {
+                                                                     Logger.InfoFormat("Could not find [{0}], calling remove", uuid);
 
-                                                                 (this as IUPnPDeviceFinderCallback).DeviceRemoved(_upnpDevicesCode, string.Format("uuid:{0}", uuid));
-                                                             }
-                                                         });
-                    tasks.Add(task);
+                                                                     (this as IUPnPDeviceFinderCallback).DeviceRemoved(_upnpDevicesCode, string.Format("uuid:{0}", uuid));
+                                                                 }
+                                                             });
+                        tasks.Add(task);
+                    }
                 }
             }
 
